@@ -5,13 +5,13 @@ using System.Windows.Forms;
 using System.Diagnostics;
 using System.Collections.Generic;
 using Microsoft.Win32;
-using Excel = Microsoft.Office.Interop.Excel;
 using NPOI.HSSF.UserModel;
 using NPOI.SS.UserModel;
 using Jacksonsoft;
 
 namespace TorteDex
 {
+using Excel = Microsoft.Office.Interop.Excel;
     public partial class Form1 : Form
     {
         #region ProgressWorkerMethod

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Windows.Forms;
 using TorteDex;
-using Excel = Microsoft.Office.Interop.Excel;
 using System.Linq;
 using OfficeOpenXml;
 using System.Diagnostics;
@@ -11,6 +10,7 @@ using System.Runtime.InteropServices;
 
 namespace TorteDex
 {
+using Excel = Microsoft.Office.Interop.Excel;
     public partial class Form1 : Form
     {
         #region Methods

@@ -5,7 +5,6 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using System.Diagnostics;
 
-using Excel = Microsoft.Office.Interop.Excel;
 using NPOI.HSSF.UserModel;
 using NPOI.SS.UserModel;
 using System.Configuration.Assemblies;
@@ -16,6 +15,7 @@ using OfficeOpenXml;
 
 namespace TorteDex
 {
+using Excel = Microsoft.Office.Interop.Excel;
     public partial class Form1 : Form
     {
         #region delegate

@@ -420,7 +420,7 @@ namespace TorteDex
         /// Returns the cell as formatted text, evaluating formulas with the given evaluator. A null
         /// cell gives an empty string, and line feeds become spaces so the value stays on one line.
         /// </summary>
-        private static string GetValue(ICell cell, NPOI.SS.UserModel.DataFormatter dataFormatter, IFormulaEvaluator formulaEvaluator)
+        private string GetValue(ICell cell, NPOI.SS.UserModel.DataFormatter dataFormatter, IFormulaEvaluator formulaEvaluator)
         {
             string value = string.Empty;
             if (cell == null)

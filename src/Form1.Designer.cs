@@ -3,10 +3,10 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Microsoft.Office.Interop.Excel;
-using Excel = Microsoft.Office.Interop.Excel;
 
 namespace TorteDex
 {
+using Excel = Microsoft.Office.Interop.Excel;
     public partial class Form1
     {
         private void ProgressWorkerMethodxls(object sender, Jacksonsoft.WaitWindowEventArgs e)

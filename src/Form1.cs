@@ -172,6 +172,58 @@ namespace TorteDex
             }
         }
 
+        private void savexsl(string savefilename)
+        {
+            saveworkbook(this.dirpath, savefilename, ".xls", XlFileFormat.xlWorkbookNormal);
+        }
+
+        private void saveselfxsl(string savefilename)
+        {
+            saveworkbook(this.path1, savefilename, ".xls", XlFileFormat.xlWorkbookNormal);
+        }
+
+        private void savexslx(string savefilename)
+        {
+            saveworkbook(this.dirpath, savefilename, ".xlsx", XlFileFormat.xlOpenXMLWorkbook);
+        }
+
+        private void saveselfxslx(string savefilename)
+        {
+            saveworkbook(this.path1, savefilename, ".xlsx", XlFileFormat.xlOpenXMLWorkbook);
+        }
+
+        /// <summary>
+        /// Saves the open workbook as savefilename in folder, without the row split. An existing
+        /// file is handled as in savexsldiffersheet: overrite writes over it, rename and replace
+        /// take the first free "_N" name, and with none of them set nothing is saved.
+        /// </summary>
+        private void saveworkbook(string folder, string savefilename, string extension, XlFileFormat format)
+        {
+            string path = System.IO.Path.Combine(folder, savefilename + extension);
+            string renamedPath = System.IO.Path.Combine(folder, savefilename + "_1" + extension);
+            int suffix = 1;
+            for (; System.IO.File.Exists(renamedPath); renamedPath = System.IO.Path.Combine(folder, savefilename + "_" + (object)suffix + extension))
+                ++suffix;
+            if (System.IO.File.Exists(path))
+            {
+                if (this.stopask)
+                {
+                    new Ask_Message().ShowDialog();
+                }
+                if (this.overrite || this.rename)
+                    this.stopask = false;
+                else if (this.replace)
+                    this.stopask = true;
+                else
+                    return;
+                if (!this.overrite)
+                    path = renamedPath;
+            }
+            this.xlApp.DisplayAlerts = false;
+            this.xlWorkBook.SaveAs((object)path, (object)format, Missing.Value, Missing.Value, false, false, XlSaveAsAccessMode.xlExclusive, false, false, Missing.Value, Missing.Value, Missing.Value);
+            this.savedpath = path;
+        }
+
         /// <summary>
         /// Stores the current culture in oldCI before switching to en-US, so ResetCurrentCulture
         /// can restore it.

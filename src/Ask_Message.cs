@@ -1,0 +1,61 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace TorteDex
+{
+    /// <summary>
+    /// Asked from the worker thread when the output file already exists. Each button sets one of
+    /// the main form's overrite, rename or replace flags and closes.
+    /// </summary>
+    public class Ask_Message : Form
+    {
+        public Ask_Message()
+        {
+            Label label1 = new Label();
+            Button button1 = new Button();
+            Button button2 = new Button();
+            Button button3 = new Button();
+            label1.SetBounds(12, 12, 376, 40);
+            label1.Text = "A file of that name already exists in the destination folder.";
+            button1.SetBounds(12, 60, 120, 25);
+            button1.Text = "Overwrite";
+            button1.Click += button1_Click;
+            button2.SetBounds(140, 60, 120, 25);
+            button2.Text = "Rename";
+            button2.Click += button2_Click;
+            button3.SetBounds(268, 60, 120, 25);
+            button3.Text = "Rename, ask again";
+            button3.Click += button3_Click;
+            this.Text = "File exists";
+            this.ClientSize = new Size(400, 97);
+            this.FormBorderStyle = FormBorderStyle.FixedDialog;
+            this.StartPosition = FormStartPosition.CenterScreen;
+            this.ControlBox = false;
+            this.Controls.AddRange(new Control[] { label1, button1, button2, button3 });
+        }
+
+        private Form1 MainForm
+        {
+            get { return (Form1)Application.OpenForms["Form1"]; }
+        }
+
+        private void button1_Click(object sender, EventArgs e)
+        {
+            MainForm.overrite = true;
+            this.Close();
+        }
+
+        private void button2_Click(object sender, EventArgs e)
+        {
+            MainForm.rename = true;
+            this.Close();
+        }
+
+        private void button3_Click(object sender, EventArgs e)
+        {
+            MainForm.replace = true;
+            this.Close();
+        }
+    }
+}
