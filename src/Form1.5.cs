@@ -364,13 +364,16 @@ namespace TorteDex
                             if (File.Exists(fileName))
                             {
                                 FileStream stream = null;
+                                // Cleared per file so that a failed read falls back to EPPlus
+                                // instead of writing the previous file's tables.
+                                result = null;
                                 try
                                 {
                                     stream = File.Open(fileName, FileMode.Open, FileAccess.Read);
                                     excelReader = ExcelReaderFactory.CreateOpenXmlReader(stream);
                                     // The stream is closed straight after the reader is created
                                     // and before AsDataSet is called. If reading fails, the catch
-                                    // only closes the stream, and result keeps whatever it held.
+                                    // only closes the stream.
                                     stream.Close();
                                     excelReader.IsFirstRowAsColumnNames = false;
                                     result = excelReader.AsDataSet();

@@ -64,7 +64,8 @@ namespace Excel
                 while (reader.Read())
                 {
                     object[] values = new object[reader.FieldCount];
-                    reader.GetValues(values);
+                    for (int column = 0; column < values.Length; column++)
+                        values[column] = reader.GetValue(column);
                     if (header)
                     {
                         for (int column = 0; column < values.Length; column++)

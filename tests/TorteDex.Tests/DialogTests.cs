@@ -1,0 +1,73 @@
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Xunit;
+
+namespace TorteDex.Tests
+{
+    /// <summary>
+    /// Ask_Message and the progress window's Stop, on a second run over outputs that exist.
+    /// </summary>
+    public class DialogTests
+    {
+        [Fact]
+        public void EachAskMessageAnswerGivesTheFileTheSaveCodeNames()
+        {
+            string folder = Books.Folder();
+            string a = Books.Write(Path.Combine(folder, "a.xls"));
+            string b = Books.Write(Path.Combine(folder, "b.xls"));
+            Driver.Run(d =>
+            {
+                d.Convert(a, b);
+                Assert.Equal(new[] { "a.xlsx", "b.xlsx" }, d.Items("listBox2").Select(Path.GetFileName));
+
+                // Rename is asked once and then kept for the run.
+                d.Answer = f => f is Demo ? "Yes" : f is Ask_Message ? "Rename" : "OK";
+                d.Get<Button>("button5").PerformClick();
+                Assert.Equal(new[] { "a_1.xlsx", "b_1.xlsx" }, d.Items("listBox2").Select(Path.GetFileName));
+                Assert.Single(d.Seen, s => s.StartsWith("Ask_Message"));
+
+                // "Rename, ask again" asks at each clash and takes the next free name.
+                d.Answer = f => f is Demo ? "Yes" : f is Ask_Message ? "Rename, ask again" : "OK";
+                d.Get<Button>("button5").PerformClick();
+                Assert.Equal(new[] { "a_2.xlsx", "b_2.xlsx" }, d.Items("listBox2").Select(Path.GetFileName));
+                Assert.Equal(3, d.Seen.Count(s => s.StartsWith("Ask_Message")));
+
+                d.Answer = f => f is Demo ? "Yes" : f is Ask_Message ? "Overwrite" : "OK";
+                File.WriteAllText(Path.Combine(folder, "a.xlsx"), "old");
+                d.Get<Button>("button5").PerformClick();
+                Assert.Equal(new[] { "a.xlsx", "b.xlsx" }, d.Items("listBox2").Select(Path.GetFileName));
+                Books.AssertConverted(Path.Combine(folder, "a.xlsx"));
+                Assert.False(File.Exists(Path.Combine(folder, "a_3.xlsx")));
+            });
+        }
+
+        [Fact]
+        public void StopEndsTheBatchAtTheNextFileAndTheLogSaysCancelled()
+        {
+            string folder = Books.Folder();
+            string a = Books.Write(Path.Combine(folder, "a.xls"));
+            string b = Books.Write(Path.Combine(folder, "b.xls"));
+            Driver.Run(d =>
+            {
+                d.Convert(a, b);
+                d.Answer = f =>
+                {
+                    if (f is Ask_Message)
+                    {
+                        Form window = Application.OpenForms.OfType<Jacksonsoft.WaitWindowGUI>().Single();
+                        typeof(Jacksonsoft.WaitWindowGUI).GetMethod("stopButton_Click", BindingFlags.Instance | BindingFlags.NonPublic)
+                            .Invoke(window, new object[] { window, System.EventArgs.Empty });
+                        return "Rename";
+                    }
+                    return f is Demo ? "Yes" : "OK";
+                };
+                d.Get<Button>("button5").PerformClick();
+                Assert.Equal(new[] { "a_1.xlsx" }, d.Items("listBox2").Select(Path.GetFileName));
+                Assert.False(File.Exists(Path.Combine(folder, "b_1.xlsx")));
+                Assert.Contains("Conversion Status:Cancelled", d.Log);
+            });
+        }
+    }
+}
