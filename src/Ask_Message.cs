@@ -35,27 +35,32 @@ namespace TorteDex
             this.Controls.AddRange(new Control[] { label1, button1, button2, button3 });
         }
 
-        private Form1 MainForm
+        /// <summary>
+        /// Sets the chosen flag and clears the other two, so an earlier answer in the same run
+        /// does not also take its branch.
+        /// </summary>
+        private void Answer(bool overrite, bool rename, bool replace)
         {
-            get { return (Form1)Application.OpenForms["Form1"]; }
+            Form1 form = (Form1)Application.OpenForms["Form1"];
+            form.overrite = overrite;
+            form.rename = rename;
+            form.replace = replace;
+            this.Close();
         }
 
         private void button1_Click(object sender, EventArgs e)
         {
-            MainForm.overrite = true;
-            this.Close();
+            Answer(true, false, false);
         }
 
         private void button2_Click(object sender, EventArgs e)
         {
-            MainForm.rename = true;
-            this.Close();
+            Answer(false, true, false);
         }
 
         private void button3_Click(object sender, EventArgs e)
         {
-            MainForm.replace = true;
-            this.Close();
+            Answer(false, false, true);
         }
     }
 }

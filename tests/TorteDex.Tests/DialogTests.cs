@@ -28,18 +28,17 @@ namespace TorteDex.Tests
                 Assert.Equal(new[] { "a_1.xlsx", "b_1.xlsx" }, d.Items("listBox2").Select(Path.GetFileName));
                 Assert.Single(d.Seen, s => s.StartsWith("Ask_Message"));
 
-                // "Rename, ask again" asks at each clash and takes the next free name.
-                d.Answer = f => f is Demo ? "Yes" : f is Ask_Message ? "Rename, ask again" : "OK";
+                // "Rename, ask again" asks at the next clash too; that answer alone decides it.
+                string[] answers = { "Rename, ask again", "Overwrite" };
+                int asked = 0;
+                d.Answer = f => f is Demo ? "Yes" : f is Ask_Message ? answers[asked++] : "OK";
+                File.WriteAllText(Path.Combine(folder, "b.xlsx"), "old");
                 d.Get<Button>("button5").PerformClick();
-                Assert.Equal(new[] { "a_2.xlsx", "b_2.xlsx" }, d.Items("listBox2").Select(Path.GetFileName));
-                Assert.Equal(3, d.Seen.Count(s => s.StartsWith("Ask_Message")));
-
-                d.Answer = f => f is Demo ? "Yes" : f is Ask_Message ? "Overwrite" : "OK";
-                File.WriteAllText(Path.Combine(folder, "a.xlsx"), "old");
-                d.Get<Button>("button5").PerformClick();
-                Assert.Equal(new[] { "a.xlsx", "b.xlsx" }, d.Items("listBox2").Select(Path.GetFileName));
-                Books.AssertConverted(Path.Combine(folder, "a.xlsx"));
-                Assert.False(File.Exists(Path.Combine(folder, "a_3.xlsx")));
+                Assert.Equal(2, asked);
+                Assert.Equal(new[] { "a_2.xlsx", "b.xlsx" }, d.Items("listBox2").Select(Path.GetFileName));
+                Assert.Empty(d.Items("listBox3"));
+                Books.AssertConverted(Path.Combine(folder, "b.xlsx"));
+                Assert.False(File.Exists(Path.Combine(folder, "b_2.xlsx")));
             });
         }
 
