@@ -1,14 +1,11 @@
 #!/bin/bash
-# Builds everything and runs the tests under mono; starts Xvfb when there is no display.
+# Builds everything and runs the tests under mono; runs itself under Xvfb when there is no display.
 set -e
 cd "$(dirname "$0")"
-dotnet build tests/TorteDex.Tests -c Release -nologo -v q
 if [ -z "$DISPLAY" ]; then
-  Xvfb :97 -screen 0 1024x768x24 >/dev/null 2>&1 &
-  trap "kill $! 2>/dev/null" EXIT
-  export DISPLAY=:97
-  sleep 1
+  exec xvfb-run -a -s "-screen 0 1024x768x24" "$0" "$@"
 fi
+dotnet build tests/TorteDex.Tests -c Release -nologo -v q
 export MONO_IOMAP=all
 set +e
 mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe \
