@@ -43,9 +43,9 @@ namespace Microsoft.Office.Interop.Excel
 
     public class Workbooks
     {
-        public Workbook Open(string Filename, object UpdateLinks = null, object ReadOnly = null, object Format = null, object Password = null,
-            object WriteResPassword = null, object IgnoreReadOnlyRecommended = null, object Origin = null, object Delimiter = null,
-            object Editable = null, object Notify = null, object Converter = null, object AddToMru = null, object Local = null, object CorruptLoad = null)
+        public Workbook Open(string Filename, object UpdateLinks, object ReadOnly, object Format, object Password,
+            object WriteResPassword, object IgnoreReadOnlyRecommended, object Origin, object Delimiter,
+            object Editable, object Notify, object Converter, object AddToMru, object Local, object CorruptLoad)
         {
             using (FileStream stream = File.OpenRead(Filename))
             {
@@ -68,7 +68,7 @@ namespace Microsoft.Office.Interop.Excel
         public bool RemovePersonalInformation { get; set; }
         public bool Saved { get; set; }
 
-        public void Close(object SaveChanges = null, object Filename = null, object RouteWorkbook = null)
+        public void Close(object SaveChanges, object Filename, object RouteWorkbook)
         {
         }
 
