@@ -920,7 +920,7 @@ using Excel = Microsoft.Office.Interop.Excel;
         
         
         
-        bool stopask = false;
+        bool stopask = true;
         #region convert
         #region xlsx
         private List<string> notfoundfile = new List<string>();

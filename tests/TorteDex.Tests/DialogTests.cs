@@ -17,22 +17,21 @@ namespace TorteDex.Tests
             string folder = Books.Folder();
             string a = Books.Write(Path.Combine(folder, "a.xls"));
             string b = Books.Write(Path.Combine(folder, "b.xls"));
+            File.WriteAllText(Path.Combine(folder, "a.xlsx"), "old");
+            File.WriteAllText(Path.Combine(folder, "b.xlsx"), "old");
             Driver.Run(d =>
             {
-                d.Convert(a, b);
-                Assert.Equal(new[] { "a.xlsx", "b.xlsx" }, d.Items("listBox2").Select(Path.GetFileName));
-
-                // Rename is asked once and then kept for the run.
+                // The first run after start asks too; Rename is asked once and then kept for the run.
                 d.Answer = f => f is Demo ? "Yes" : f is Ask_Message ? "Rename" : "OK";
-                d.Get<Button>("button5").PerformClick();
+                d.Convert(a, b);
                 Assert.Equal(new[] { "a_1.xlsx", "b_1.xlsx" }, d.Items("listBox2").Select(Path.GetFileName));
                 Assert.Single(d.Seen, s => s.StartsWith("Ask_Message"));
+                Books.AssertConverted(Path.Combine(folder, "a_1.xlsx"));
 
                 // "Rename, ask again" asks at the next clash too; that answer alone decides it.
                 string[] answers = { "Rename, ask again", "Overwrite" };
                 int asked = 0;
                 d.Answer = f => f is Demo ? "Yes" : f is Ask_Message ? answers[asked++] : "OK";
-                File.WriteAllText(Path.Combine(folder, "b.xlsx"), "old");
                 d.Get<Button>("button5").PerformClick();
                 Assert.Equal(2, asked);
                 Assert.Equal(new[] { "a_2.xlsx", "b.xlsx" }, d.Items("listBox2").Select(Path.GetFileName));

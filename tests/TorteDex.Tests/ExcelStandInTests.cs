@@ -45,7 +45,6 @@ namespace TorteDex.Tests
                 d.Call("saveselfxsl", "book");
                 Books.AssertConverted(Path.Combine(output, "book.xls"));
 
-                d.Set("stopask", true);
                 d.Answer = f => f is Ask_Message ? "Rename" : "OK";
                 d.Call("savexslx", "book");
                 Assert.Equal(Path.Combine(output, "book_1.xlsx"), d.Get<string>("savedpath"));
