@@ -35,6 +35,7 @@ namespace TorteDex
                     if (stopprocees)
                     {
                         stopprocees = false;
+                        break;
                     }
                     // Trial cap: checked before the file is added, so at most five paths enter
                     // convlimit. Missing or failed files are removed again and so do not use up

@@ -64,6 +64,7 @@ namespace Jacksonsoft
         private readonly Label messageLabel = new Label();
         private readonly Label messageTextLabel = new Label();
         private readonly ProgressBar progressBar = new ProgressBar();
+        private readonly Label noteLabel = new Label();
         private readonly Button stopButton = new Button();
 
         public WaitWindowGUI(string message)
@@ -72,15 +73,17 @@ namespace Jacksonsoft
             FormBorderStyle = FormBorderStyle.FixedDialog;
             StartPosition = FormStartPosition.CenterScreen;
             ControlBox = false;
-            ClientSize = new Size(460, 120);
+            ClientSize = new Size(460, 146);
             messageLabel.SetBounds(12, 10, 436, 20);
             messageLabel.Text = message;
             messageTextLabel.SetBounds(12, 34, 436, 20);
             progressBar.SetBounds(12, 58, 436, 20);
-            stopButton.SetBounds(373, 86, 75, 25);
+            noteLabel.SetBounds(12, 86, 436, 20);
+            noteLabel.Text = "Please do not work with Excel files until the conversion is complete.";
+            stopButton.SetBounds(373, 112, 75, 25);
             stopButton.Text = "Stop";
             stopButton.Click += stopButton_Click;
-            Controls.AddRange(new Control[] { messageLabel, messageTextLabel, progressBar, stopButton });
+            Controls.AddRange(new Control[] { messageLabel, messageTextLabel, progressBar, noteLabel, stopButton });
         }
 
         public string Message
@@ -103,9 +106,12 @@ namespace Jacksonsoft
             set { OnWindowThread(() => progressBar.Value = Math.Min(value, progressBar.Maximum)); }
         }
 
+        /// <summary>
+        /// Shows or hides the advice not to work with Excel files during the run; Stop stays shown.
+        /// </summary>
         public bool setvisible
         {
-            set { OnWindowThread(() => stopButton.Visible = value); }
+            set { OnWindowThread(() => noteLabel.Visible = value); }
         }
 
         private void OnWindowThread(Action action)

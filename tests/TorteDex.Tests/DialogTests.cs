@@ -1,13 +1,15 @@
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
+using NPOI.HSSF.UserModel;
+using NPOI.SS.UserModel;
+using NPOI.XSSF.UserModel;
 using Xunit;
 
 namespace TorteDex.Tests
 {
     /// <summary>
-    /// Ask_Message and the progress window's Stop, on a second run over outputs that exist.
+    /// Ask_Message, over outputs that exist before the first run, and the progress window's Stop.
     /// </summary>
     public class DialogTests
     {
@@ -41,29 +43,39 @@ namespace TorteDex.Tests
             });
         }
 
-        [Fact]
-        public void StopEndsTheBatchAtTheNextFileAndTheLogSaysCancelled()
+        [Theory]
+        [InlineData(".xls", ".xlsx")]
+        [InlineData(".xlsx", ".xls")]
+        public void StopEndsTheBatchAtTheNextFileAndTheLogSaysCancelled(string from, string to)
         {
             string folder = Books.Folder();
-            string a = Books.Write(Path.Combine(folder, "a.xls"));
-            string b = Books.Write(Path.Combine(folder, "b.xls"));
+            string a = Path.Combine(folder, "a" + from);
+            IWorkbook big = from == ".xls" ? (IWorkbook)new HSSFWorkbook() : new XSSFWorkbook();
+            Books.Fill(big.CreateSheet("Big"), Enumerable.Range(0, 20000).Select(r => new[] { "Row" + r, "Text" + r }).ToArray());
+            using (FileStream stream = File.Create(a))
+                big.Write(stream);
+            string b = Books.Write(Path.Combine(folder, "b" + from));
             Driver.Run(d =>
             {
-                d.Convert(a, b);
+                d.Get<RadioButton>(to == ".xls" ? "radioButton4" : "radioButton3").Checked = true;
+                // The user presses Stop once the progress window shows that a is being converted.
+                bool stopShown = false;
                 d.Answer = f =>
                 {
-                    if (f is Ask_Message)
+                    if (f is Jacksonsoft.WaitWindowGUI)
                     {
-                        Form window = Application.OpenForms.OfType<Jacksonsoft.WaitWindowGUI>().Single();
-                        typeof(Jacksonsoft.WaitWindowGUI).GetMethod("stopButton_Click", BindingFlags.Instance | BindingFlags.NonPublic)
-                            .Invoke(window, new object[] { window, System.EventArgs.Empty });
-                        return "Rename";
+                        if (!f.Controls.OfType<Label>().Any(l => l.Text == "Count:1/2"))
+                            return null;
+                        stopShown = f.Controls.OfType<Button>().Single(c => c.Text == "Stop").Visible;
+                        return "Stop";
                     }
                     return f is Demo ? "Yes" : "OK";
                 };
-                d.Get<Button>("button5").PerformClick();
-                Assert.Equal(new[] { "a_1.xlsx" }, d.Items("listBox2").Select(Path.GetFileName));
-                Assert.False(File.Exists(Path.Combine(folder, "b_1.xlsx")));
+                d.Convert(a, b);
+                Assert.True(stopShown);
+                Assert.Single(d.Seen, s => s.StartsWith("WaitWindowGUI"));
+                Assert.Equal(new[] { "a" + to }, d.Items("listBox2").Select(Path.GetFileName));
+                Assert.False(File.Exists(Path.Combine(folder, "b" + to)));
                 Assert.Contains("Conversion Status:Cancelled", d.Log);
             });
         }
