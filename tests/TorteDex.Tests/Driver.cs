@@ -25,6 +25,11 @@ namespace TorteDex.Tests
         private readonly HashSet<Form> handled = new HashSet<Form>();
 
         private static readonly BlockingCollection<Action> work = new BlockingCollection<Action>();
+        /// <summary>
+        /// An exception from a handler run by a message loop: Mono would show it in a dialog that
+        /// nothing answers, so the test fails with it instead.
+        /// </summary>
+        private static Exception unhandled;
 
         /// <summary>
         /// One UI thread for every test, as the program has one: Windows Forms under Mono keeps
@@ -32,6 +37,7 @@ namespace TorteDex.Tests
         /// </summary>
         static Driver()
         {
+            Application.ThreadException += (sender, e) => unhandled = unhandled ?? e.Exception;
             Thread thread = new Thread(() =>
             {
                 SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
@@ -49,6 +55,7 @@ namespace TorteDex.Tests
             ManualResetEventSlim done = new ManualResetEventSlim();
             work.Add(() =>
             {
+                unhandled = null;
                 Driver driver = new Driver();
                 System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 50 };
                 timer.Tick += delegate { driver.AnswerDialogs(); };
@@ -57,6 +64,8 @@ namespace TorteDex.Tests
                     driver.Form.Show();
                     timer.Start();
                     body(driver);
+                    if (unhandled != null)
+                        throw unhandled;
                 }
                 catch (Exception ex)
                 {
@@ -66,14 +75,25 @@ namespace TorteDex.Tests
                 driver.Form.Close();
                 done.Set();
             });
-            done.Wait();
+            if (!done.Wait(TimeSpan.FromMinutes(3)))
+                throw new TimeoutException("The program did not finish within 3 minutes.");
             if (failure != null)
                 throw new Exception(failure.Message, failure);
         }
 
         private void AnswerDialogs()
         {
-            foreach (Form dialog in Application.OpenForms.Cast<Form>().ToArray())
+            Form[] forms;
+            try
+            {
+                forms = Application.OpenForms.Cast<Form>().ToArray();
+            }
+            catch (InvalidOperationException)
+            {
+                // The worker thread opened or closed a dialog meanwhile; the next tick looks again.
+                return;
+            }
+            foreach (Form dialog in forms)
             {
                 if (dialog == Form || handled.Contains(dialog) || !dialog.Visible)
                     continue;
