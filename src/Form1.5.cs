@@ -37,9 +37,8 @@ namespace TorteDex
                 }
                 if (savespecifiednotcon)
                 {
-                    // If the target folder is missing, it is created, but this file is not copied.
-                    // Only later files reach that folder.
-                    if (Directory.Exists(sourcePath))
+                    // If the target folder is missing, it is created and this file is copied there.
+                    if (Directory.Exists(sourcePath) || Directory.CreateDirectory(sourcePath).Exists)
                     {
                         string destFile = Path.GetFileName(fileName);
                         string addLocation = Path.Combine(sourcePath, destFile);
@@ -79,7 +78,7 @@ namespace TorteDex
                 }
                 if (saveatdesnotcon)
                 {
-                    if (Directory.Exists(sourcePath))
+                    if (Directory.Exists(sourcePath) || Directory.CreateDirectory(sourcePath).Exists)
                     {
                         string destFile = Path.GetFileName(fileName);
                         string addLocation = Path.Combine(sourcePath, destFile);
@@ -169,8 +168,7 @@ namespace TorteDex
             }
             catch (FileNotFoundException)
             {
-                // Missing-file and I/O errors show one message for this file. Any other exception
-                // is ignored without notice.
+                // Missing-file, I/O and any other errors show one message for this file.
                 MessageBox.Show("Unable to continue saving files." + Environment.NewLine + " " + Environment.NewLine + "Either destination drive is inaccesible or there is no free space available in drive to save files.", "Message", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
             catch (IOException)
@@ -179,7 +177,7 @@ namespace TorteDex
             }
             catch (Exception)
             {
-                
+                MessageBox.Show("Unable to continue saving files." + Environment.NewLine + " " + Environment.NewLine + "Either destination drive is inaccesible or there is no free space available in drive to save files.", "Message", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
         }
         /// <summary>
@@ -192,9 +190,9 @@ namespace TorteDex
             {
                 if (savesameselected)
                 {
-                    // As in savenotconverted, a missing folder is created and this file is not
-                    // copied.
-                    if (Directory.Exists(folderpath))
+                    // As in savenotconverted, a missing folder is created and this file is
+                    // copied there.
+                    if (Directory.Exists(folderpath) || Directory.CreateDirectory(folderpath).Exists)
                     {
                         string destFile = Path.GetFileName(fileName);
                         string addLocation = Path.Combine(folderpath, destFile);
@@ -231,7 +229,7 @@ namespace TorteDex
                 }
                 else if (savedestinationuser)
                 {
-                    if (Directory.Exists(folderpath))
+                    if (Directory.Exists(folderpath) || Directory.CreateDirectory(folderpath).Exists)
                     {
                         string destFile = Path.GetFileName(fileName);
                         string addLocation = Path.Combine(folderpath, destFile);
@@ -306,7 +304,7 @@ namespace TorteDex
             }
             catch (Exception)
             {
-
+                MessageBox.Show("Unable to continue saving files." + Environment.NewLine + " " + Environment.NewLine + "Either destination drive is inaccesible or there is no free space available in drive to save files.", "Message", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
         }
         #endregion
@@ -388,6 +386,10 @@ namespace TorteDex
                                         {
                                             stream.Close();
                                         }
+                                        if (excelReader != null)
+                                        {
+                                            excelReader.Dispose();
+                                        }
                                     }
                                     catch
                                     {
@@ -411,11 +413,10 @@ namespace TorteDex
                                             ISheet sheet1 = workbook.CreateSheet(sheetName);
                                             // The older binary format holds at most 65536 rows and
                                             // 256 columns, so larger tables are cut to fit. Row
-                                            // and column indices run from 0 up to and including
-                                            // these bounds, because the loops below use <=.
-                                            if (dt.Rows.Count >= 65535)
+                                            // and column indices run from 0 up to these bounds.
+                                            if (dt.Rows.Count >= 65536)
                                             {
-                                                rows2 = 65535;
+                                                rows2 = 65536;
                                             }
                                             else
                                             {
@@ -437,10 +438,10 @@ namespace TorteDex
                                             // across row ends within a sheet.
                                             int t = 2;
 
-                                            for (int i1 = 0; i1 <= rows2; i1++)
+                                            for (int i1 = 0; i1 < rows2; i1++)
                                             {
                                                 IRow dataRow = sheet1.CreateRow(i1);
-                                                for (int j = 0; j <= cols; j++)
+                                                for (int j = 0; j < cols; j++)
                                                 {
 
                                                     try
@@ -473,8 +474,7 @@ namespace TorteDex
                                                                 continue;
                                                             }
                                                         }
-                                                        // Any exception from a single cell, such as an index
-                                                        // past the table's last column, is swallowed below.
+                                                        // Any exception from a single cell is swallowed below.
                                                         // Only that cell is left empty and the copy goes on.
                                                         cell.SetCellValue(dt.Rows[i1][j].ToString());
                                                         // This only leaves the column loop for the current
@@ -698,6 +698,9 @@ namespace TorteDex
                         }
                         catch (OutOfMemoryException)
                         {
+                            // Recorded as not converted; it stays counted toward the cap.
+                            savenotconverted(fileName);
+                            e.Window.IncrementMar = inc;
                         }
                         catch (FileNotFoundException)
                         {

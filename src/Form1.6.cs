@@ -66,6 +66,9 @@ namespace TorteDex
                             if (System.IO.File.Exists(path))
                             {
                                 System.IO.FileStream stream = null;
+                                // Cleared per file so that a failed read falls back to NPOI
+                                // instead of writing the previous file's tables.
+                                result = null;
                                 try
                                 {
                                     //Reading from a binary Excel file ('97-2003 format; *.xls)
@@ -91,6 +94,8 @@ namespace TorteDex
                                     {
                                         if (stream != null)
                                             stream.Close();
+                                        if (excelReader != null)
+                                            excelReader.Dispose();
                                     }
                                     catch
                                     {
@@ -131,9 +136,9 @@ namespace TorteDex
                                         file1 = Path.Combine(dirpathwo, fileName + "_" + count + ".xlsx");
                                         count++;
                                     }
-                                    // A non-null result means ExcelDataReader read the file. Its
-                                    // cleanup sets result back to null, so the next file cannot
-                                    // reuse this DataSet.
+                                    // A non-null result means ExcelDataReader read this file; result
+                                    // is cleared before each read, so no earlier file's DataSet is
+                                    // reused.
                                     if (result != null)
                                     {
                                         // The user is asked only when the plain target already
@@ -544,15 +549,14 @@ namespace TorteDex
                                                             int colIndex1 = 1, rowIndex1 = 1, coun = 2;
                                                             w = package.Workbook.Worksheets.Add(sheet.SheetName);
                                                             // NPOI enumerates only the rows and cells that exist
-                                                            // in the file. Output positions come from how many
-                                                            // were enumerated, not from the cells' own indexes.
-                                                            // A row with gaps is therefore written with its
-                                                            // cells next to each other, and a missing row does
-                                                            // not leave an empty row.
+                                                            // in the file. Output positions come from the rows'
+                                                            // and cells' own indexes, so gaps stay where they are.
                                                             foreach (NPOI.SS.UserModel.IRow row in sheet)
                                                             {
+                                                                rowIndex1 = row.RowNum + 1;
                                                                 foreach (NPOI.SS.UserModel.ICell cell in row)
                                                                 {
+                                                                    colIndex1 = cell.ColumnIndex + 1;
                                                                     // Here the demo counter counts every enumerated
                                                                     // cell, including blank ones, because it is
                                                                     // incremented before the value is read. This differs
@@ -561,9 +565,8 @@ namespace TorteDex
                                                                     coun++;
                                                                     try
                                                                     {
-                                                                        // If GetValue throws, the outer catch skips the cell
-                                                                        // without moving colIndex1. The next cell is then
-                                                                        // written into the same column.
+                                                                        // If GetValue throws, the outer catch leaves the cell
+                                                                        // empty; the next cell still takes its own column.
                                                                         string dd = GetValue(cell, dataFormat, formulaEvaluator);
                                                                         if (coun == 3)
                                                                         {
@@ -622,8 +625,10 @@ namespace TorteDex
                                                             w = package.Workbook.Worksheets.Add(sheet.SheetName);
                                                             foreach (NPOI.SS.UserModel.IRow row in sheet)
                                                             {
+                                                                rowIndex = row.RowNum + 1;
                                                                 foreach (NPOI.SS.UserModel.ICell cell in row)
                                                                 {
+                                                                    colIndex = cell.ColumnIndex + 1;
                                                                     cou++;
                                                                     try
                                                                     {
@@ -683,8 +688,10 @@ namespace TorteDex
                                                             w = package.Workbook.Worksheets.Add(sheet.SheetName);
                                                             foreach (NPOI.SS.UserModel.IRow row in sheet)
                                                             {
+                                                                rowIndex = row.RowNum + 1;
                                                                 foreach (NPOI.SS.UserModel.ICell cell in row)
                                                                 {
+                                                                    colIndex = cell.ColumnIndex + 1;
                                                                     cou++;
                                                                     try
                                                                     {
@@ -743,8 +750,10 @@ namespace TorteDex
                                                         w = package.Workbook.Worksheets.Add(sheet.SheetName);
                                                         foreach (NPOI.SS.UserModel.IRow row in sheet)
                                                         {
+                                                            rowIndex = row.RowNum + 1;
                                                             foreach (NPOI.SS.UserModel.ICell cell in row)
                                                             {
+                                                                colIndex = cell.ColumnIndex + 1;
                                                                 cou++;
                                                                 try
                                                                 {
@@ -803,6 +812,9 @@ namespace TorteDex
                         }
                         catch (OutOfMemoryException ex)
                         {
+                            // Recorded as not converted; it stays counted toward the cap.
+                            savenotconverted(path);
+                            e.Window.IncrementMar = inc;
                         }
                         catch (FileNotFoundException ex)
                         {

@@ -60,7 +60,7 @@ namespace TorteDex
                         convlimit.Add(filepath);
                         try
                         {
-                            IExcelDataReader excelReader;                            
+                            IExcelDataReader excelReader = null;
                             if (File.Exists(filepath))
                             {
                                 FileStream stream = null;
@@ -88,6 +88,10 @@ namespace TorteDex
                                         {
                                             stream.Close();
                                         }
+                                        if (excelReader != null)
+                                        {
+                                            excelReader.Dispose();
+                                        }
                                     }
                                     catch
                                     {
@@ -109,11 +113,11 @@ namespace TorteDex
                                             string sheetname = myexceldata.ToString();
                                             ISheet xlssheet = xlsworkbook.CreateSheet(sheetname);
                                             // The .xls format allows 65536 rows and 256 columns.
-                                            // Rows are capped at 65535 here, so a 70000-row sheet
-                                            // keeps rows 0..65534 and the rest are dropped.
-                                            if (myexceldata.Rows.Count >= 65535)
+                                            // Rows are capped at 65536 here, so a 70000-row sheet
+                                            // keeps rows 0..65535 and the rest are dropped.
+                                            if (myexceldata.Rows.Count >= 65536)
                                             {
-                                                minrows = 65535;
+                                                minrows = 65536;
                                             }
                                             else
                                             {
@@ -370,7 +374,10 @@ namespace TorteDex
                         }
                         catch (OutOfMemoryException)
                         {
-                            // Out-of-memory skips this file and leaves it counted in convlimit.
+                            // Out-of-memory records this file as not converted and leaves it
+                            // counted in convlimit.
+                            savenotconverted(filepath);
+                            e.Window.IncrementMar = inc;
                             continue;
                         }
                         catch (FileNotFoundException)

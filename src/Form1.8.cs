@@ -51,6 +51,9 @@ namespace TorteDex
 							if (File.Exists(text))
 							{
 								FileStream fileStream = null;
+								// Cleared per file so that a failed read falls back to NPOI
+								// instead of writing the previous file's tables.
+								this.result = null;
 								try
 								{
 									fileStream = File.Open(text, FileMode.Open, FileAccess.Read);
@@ -68,6 +71,10 @@ namespace TorteDex
 										if (fileStream != null)
 										{
 											fileStream.Close();
+										}
+										if (excelDataReader != null)
+										{
+											excelDataReader.Dispose();
 										}
 									}
 									catch
@@ -429,9 +436,11 @@ namespace TorteDex
 															foreach (object obj10 in sheet)
 															{
 																IRow row = (IRow)obj10;
+																num15 = row.RowNum + 1;
 																foreach (object obj11 in row)
 																{
 																	ICell cell = (ICell)obj11;
+																	num14 = cell.ColumnIndex + 1;
 																	num16++;
 																	try
 																	{
@@ -492,9 +501,11 @@ namespace TorteDex
 															foreach (object obj13 in sheet2)
 															{
 																IRow row2 = (IRow)obj13;
+																num18 = row2.RowNum + 1;
 																foreach (object obj14 in row2)
 																{
 																	ICell cell2 = (ICell)obj14;
+																	num17 = cell2.ColumnIndex + 1;
 																	num19++;
 																	try
 																	{
@@ -555,9 +566,11 @@ namespace TorteDex
 															foreach (object obj16 in sheet3)
 															{
 																IRow row3 = (IRow)obj16;
+																num21 = row3.RowNum + 1;
 																foreach (object obj17 in row3)
 																{
 																	ICell cell3 = (ICell)obj17;
+																	num20 = cell3.ColumnIndex + 1;
 																	num22++;
 																	try
 																	{
@@ -618,9 +631,11 @@ namespace TorteDex
 														foreach (object obj19 in sheet4)
 														{
 															IRow row4 = (IRow)obj19;
+															num24 = row4.RowNum + 1;
 															foreach (object obj20 in row4)
 															{
 																ICell cell4 = (ICell)obj20;
+																num23 = cell4.ColumnIndex + 1;
 																num25++;
 																try
 																{
@@ -690,6 +705,8 @@ namespace TorteDex
 						}
 						catch (OutOfMemoryException)
 						{
+							this.savenotconverted(text);
+							e.Window.IncrementMar = this.inc;
 						}
 						catch (FileNotFoundException)
 						{

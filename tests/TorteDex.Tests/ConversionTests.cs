@@ -1,6 +1,8 @@
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using NPOI.HSSF.UserModel;
+using NPOI.SS.UserModel;
 using Xunit;
 
 namespace TorteDex.Tests
@@ -72,6 +74,44 @@ namespace TorteDex.Tests
         }
 
         [Fact]
+        public void SpecifiedFolderRemovedDuringTheRunIsMadeAgainAndTheFileCopiedThere()
+        {
+            string folder = Books.Folder();
+            string specified = Books.Folder();
+            string big = Path.Combine(folder, "big.xls");
+            IWorkbook book = new HSSFWorkbook();
+            Books.Fill(book.CreateSheet("Big"), Enumerable.Range(0, 20000).Select(r => new[] { "Row" + r, "Text" + r }).ToArray());
+            using (FileStream stream = File.Create(big))
+                book.Write(stream);
+            string same = Books.Write(Path.Combine(folder, "already.xlsx"));
+            Driver.Run(d =>
+            {
+                // The folder made for this run is removed while the first file is converted.
+                bool removed = false;
+                d.Answer = f =>
+                {
+                    if (f is Jacksonsoft.WaitWindowGUI)
+                    {
+                        if (!removed && f.Controls.OfType<Label>().Any(l => l.Text == "Count:1/2"))
+                        {
+                            Directory.Delete(d.Get<string>("folderpath"), true);
+                            removed = true;
+                        }
+                        return null;
+                    }
+                    return f is Demo ? "Yes" : "OK";
+                };
+                d.Get<ComboBox>("comboBox3").SelectedIndex = 1;
+                d.Get<TextBox>("textBox1").Text = specified;
+                d.Convert(big, same);
+                string copy = Path.Combine(specified, Path.GetFileName(Directory.GetDirectories(specified).Single()), "already.xlsx");
+                Assert.True(removed);
+                Assert.Equal(new[] { copy }, d.Items("listBox4"));
+                Assert.True(File.Exists(copy));
+            });
+        }
+
+        [Fact]
         public void DamagedWorkbookAfterAGoodOneIsNotConvertedAndGoesToTheSpecifiedFolder()
         {
             string folder = Books.Folder();
@@ -93,6 +133,43 @@ namespace TorteDex.Tests
                 Assert.Equal("not a workbook", File.ReadAllText(copy));
                 Assert.Single(d.Items("listBox2"));
                 Assert.Contains("Not Converted Files:1", d.Log);
+            });
+        }
+
+        [Fact]
+        public void DamagedWorkbookAfterAClashClosedWithoutAChoiceIsNotWrittenWithTheEarlierData()
+        {
+            string first = Books.Folder();
+            string second = Books.Folder();
+            string destination = Books.Folder();
+            string a1 = Books.Write(Path.Combine(first, "a.xls"));
+            string a2 = Books.Write(Path.Combine(second, "a.xls"));
+            string damaged = Path.Combine(second, "damaged.xls");
+            File.WriteAllText(damaged, "not a workbook");
+            Driver.Run(d =>
+            {
+                // The second a.xls clashes with the first one's output; its dialog is closed
+                // from the window's title bar, with no choice made.
+                bool closed = false;
+                d.Answer = f =>
+                {
+                    if (f is Ask_Message)
+                    {
+                        if (!closed)
+                            f.BeginInvoke(new System.Action(f.Close));
+                        closed = true;
+                        return null;
+                    }
+                    return f is Demo ? "Yes" : "OK";
+                };
+                d.Get<RadioButton>("radioButton2").Checked = true;
+                d.Get<TextBox>("textBox2").Text = destination;
+                d.Convert(a1, a2, damaged);
+                string output = Directory.GetDirectories(destination).Single();
+                Assert.True(closed);
+                Assert.Equal(new[] { Path.Combine(output, "a.xlsx") }, d.Items("listBox2"));
+                Assert.Equal(new[] { damaged }, d.Items("listBox3"));
+                Assert.False(File.Exists(Path.Combine(output, "damaged.xlsx")));
             });
         }
     }
