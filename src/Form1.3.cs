@@ -160,9 +160,10 @@ using Excel = Microsoft.Office.Interop.Excel;
                                 else
                                 {
                                     // A missing file is recorded in notfoundfile and takes no
-                                    // trial slot. Processing still falls through to the null check
-                                    // on xlWorkBook below.
+                                    // trial slot. xlWorkBook is cleared, so the null check below
+                                    // skips the conversion.
                                     notfoundfile.Add(Filename);
+                                    xlWorkBook = null;
                                     convlimit.Remove(Filename);
                                     e.Window.IncrementMar = inc;
                                 }
@@ -176,6 +177,7 @@ using Excel = Microsoft.Office.Interop.Excel;
                                         // sheet so it can be released afterwards.
                                         if (checkBox4.Checked)
                                         {
+                                            Rows_Extra = false;
                                             for (int ii = 1; ii <= xlWorkBook.Worksheets.Count; ii++)
                                             {
                                                 xlWorkSheet = (Excel.Worksheet)xlWorkBook.Worksheets.get_Item(ii);
@@ -408,9 +410,8 @@ using Excel = Microsoft.Office.Interop.Excel;
                                             // The worker does not run on the UI thread, so the
                                             // list box is updated through Invoke.
                                             listBox2.Invoke(new Action<string>(AddItemconverted), new object[] { savedpath });
-                                            // Rows_Extra is per workbook and has to be cleared
-                                            // here. Otherwise the next workbook would take the
-                                            // split-save path even without a large sheet.
+                                            // Rows_Extra is per workbook; it is cleared here and
+                                            // again before the next workbook's scan.
                                             Rows_Extra = false;
                                         }
                                         catch { }
@@ -742,6 +743,7 @@ using Excel = Microsoft.Office.Interop.Excel;
                                     else
                                     {
                                         notfoundfile.Add(Filename);
+                                        xlWorkBook = null;
                                         convlimit.Remove(Filename);
                                         e.Window.IncrementMar = inc;
                                     }
@@ -751,6 +753,7 @@ using Excel = Microsoft.Office.Interop.Excel;
                                         {
                                             if (checkBox4.Checked)
                                             {
+                                                Rows_Extra = false;
                                                 for (int ii = 1; ii <= xlWorkBook.Worksheets.Count; ii++)
                                                 {
                                                     xlWorkSheet = (Excel.Worksheet)xlWorkBook.Worksheets.get_Item(ii);

@@ -145,6 +145,7 @@ using Excel = Microsoft.Office.Interop.Excel;
                                     else
                                     {
                                         notfoundfile.Add(Filename);
+                                        xlWorkBook = null;
                                         convlimit.Remove(Filename);
                                         e.Window.IncrementMar = inc;
 
@@ -154,6 +155,7 @@ using Excel = Microsoft.Office.Interop.Excel;
                                     {
                                         if (checkBox4.Checked)
                                         {
+                                            Rows_Extra = false;
                                             for (int Worksheetindex = 1; Worksheetindex <= xlWorkBook.Worksheets.Count; Worksheetindex++)
                                             {
                                                 xlWorkSheet = (Worksheet)xlWorkBook.Worksheets.get_Item(Worksheetindex);
@@ -641,6 +643,7 @@ using Excel = Microsoft.Office.Interop.Excel;
                                     else
                                     {
                                         notfoundfile.Add(Filename);
+                                        xlWorkBook = null;
                                         convlimit.Remove(Filename);
                                         e.Window.IncrementMar = inc;
 
@@ -649,6 +652,7 @@ using Excel = Microsoft.Office.Interop.Excel;
                                     {
                                         if (checkBox4.Checked)
                                         {
+                                            Rows_Extra = false;
                                             for (int Worksheetindex = 1; Worksheetindex <= xlWorkBook.Worksheets.Count; Worksheetindex++)
                                             {
                                                 xlWorkSheet = (Worksheet)xlWorkBook.Worksheets.get_Item(Worksheetindex);

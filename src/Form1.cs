@@ -19,9 +19,9 @@ namespace TorteDex
             int chunkSize = 65537;
             int startRow = chunkSize;
             int endRow = (chunkSize - 1) * 2;
-            // Truncating division gives the number of extra sheets. For 200000 used rows that is
-            // 200000 / 65537 = 3.05, so 3 sheets; fewer than 65537 rows adds none.
-            int extraSheets = (int)(count / (double)chunkSize);
+            // Each extra sheet takes the next 65536 rows. For 200000 used rows that is
+            // 199999 / 65536 = 3.05, so 3 sheets; fewer than 65537 rows adds none.
+            int extraSheets = (int)((count - 1) / (double)(chunkSize - 1));
             // Each pass copies a block of 65536 rows: pass 1 copies rows 65537 to 131072, and pass
             // 2 copies rows 131073 to 196608.
             for (int index = 1; index <= extraSheets; ++index)
@@ -30,9 +30,9 @@ namespace TorteDex
                 worksheet = (Microsoft.Office.Interop.Excel.Worksheet)this.xlWorkBook.Worksheets.Add(Type.Missing, Type.Missing, Type.Missing, Type.Missing);
                 // Moving the new sheet after the current last one keeps the blocks in row order.
                 worksheet.Move(Type.Missing, (object)this.xlWorkBook.Worksheets[(object)this.xlWorkBook.Worksheets.Count]);
-                Microsoft.Office.Interop.Excel.Range range = worksheet.get_Range((object)"A1", (object)"A15");
+                Microsoft.Office.Interop.Excel.Range range = worksheet.get_Range((object)"A1", (object)"A1");
                 // Whole rows are copied so every column of the block reaches the new sheet,
-                // starting at A1.
+                // pasted with A1 alone as the target so the paste takes the block's own shape.
                 entireRow.Copy(Type.Missing);
                 range.PasteSpecial(XlPasteType.xlPasteAll, XlPasteSpecialOperation.xlPasteSpecialOperationNone, false, false);
                 // The next block starts one row after this block's end, so blocks never overlap.
@@ -111,13 +111,13 @@ namespace TorteDex
             int chunkSize = 65537;
             int startRow = chunkSize;
             int endRow = (chunkSize - 1) * 2;
-            int extraSheets = (int)(count / (double)chunkSize);
+            int extraSheets = (int)((count - 1) / (double)(chunkSize - 1));
             for (int index = 1; index <= extraSheets; ++index)
             {
                 Microsoft.Office.Interop.Excel.Range entireRow = this.ws.get_Range((object)("A" + (object)startRow), (object)("A" + (object)endRow)).EntireRow;
                 worksheet = (Microsoft.Office.Interop.Excel.Worksheet)this.xlWorkBook.Worksheets.Add(Type.Missing, Type.Missing, Type.Missing, Type.Missing);
                 worksheet.Move(Type.Missing, (object)this.xlWorkBook.Worksheets[(object)this.xlWorkBook.Worksheets.Count]);
-                Microsoft.Office.Interop.Excel.Range range = worksheet.get_Range((object)"A1", (object)"A15");
+                Microsoft.Office.Interop.Excel.Range range = worksheet.get_Range((object)"A1", (object)"A1");
                 entireRow.Copy(Type.Missing);
                 range.PasteSpecial(XlPasteType.xlPasteAll, XlPasteSpecialOperation.xlPasteSpecialOperationNone, false, false);
                 startRow = (chunkSize - 1) * (index + 1) + 1;

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Microsoft.Office.Interop.Excel;
 using NPOI.XSSF.UserModel;
 using Xunit;
@@ -58,7 +59,8 @@ namespace TorteDex.Tests
             string folder = Books.Folder();
             XSSFWorkbook big = new XSSFWorkbook();
             NPOI.SS.UserModel.ISheet first = big.CreateSheet("Data");
-            for (int r = 0; r < 70000; r++)
+            // Two full blocks past the first 65536 rows and one row more.
+            for (int r = 0; r < 131073; r++)
                 first.CreateRow(r).CreateCell(0).SetCellValue("row" + (r + 1));
             string source = Path.Combine(folder, "big.xlsx");
             using (FileStream stream = File.Create(source))
@@ -71,13 +73,12 @@ namespace TorteDex.Tests
                 d.Set("dirpath", folder);
                 d.Call("savexsldiffersheet", "big");
                 var sheets = Books.Read(Path.Combine(folder, "big.xls"));
-                Assert.Equal(2, sheets.Count);
+                Assert.Equal(new[] { "Data", "Sheet2", "Sheet3" }, sheets.Keys.ToArray());
                 Assert.Equal(65536, sheets["Data"].Length);
                 Assert.Equal("row65536", sheets["Data"][65535][0]);
-                string[][] rest = sheets["Sheet2"];
-                Assert.Equal(70000 - 65536, rest.Length);
-                Assert.Equal("row65537", rest[0][0]);
-                Assert.Equal("row70000", rest[rest.Length - 1][0]);
+                Assert.Equal(65536, sheets["Sheet2"].Length);
+                Assert.Equal("row65537", sheets["Sheet2"][0][0]);
+                Assert.Equal(new[] { "row131073" }, sheets["Sheet3"].Select(row => row[0]).ToArray());
             });
         }
     }
