@@ -71,6 +71,7 @@ namespace TorteDex
                 if (componentKey != null)
                 {
                     toReturn = componentKey.GetValue(string.Empty).ToString();
+                    componentKey.Close();
                 }
             }
             catch
@@ -463,63 +464,72 @@ MessageBoxButtons.OK, MessageBoxIcon.Information);
                         // top already returns in that case.
                         if (tobeconverted.Count > 0)
                         {
-                            if (savesameselected)
+                            try
                             {
-                                folderpath = Path.Combine(browsepath, "ELTETIX Excel Converter Same Files");
-                                if (Directory.Exists(folderpath))
+                                if (savesameselected)
                                 {
-                                    int no = 1;
-                                    while (Directory.Exists(folderpath))
+                                    folderpath = Path.Combine(browsepath, "ELTETIX Excel Converter Same Files");
+                                    if (Directory.Exists(folderpath))
                                     {
-                                        folderpath = Path.Combine(browsepath, "ELTETIX Excel Converter Same Files(" + no + ")");
-                                        no++;
+                                        int no = 1;
+                                        while (Directory.Exists(folderpath))
+                                        {
+                                            folderpath = Path.Combine(browsepath, "ELTETIX Excel Converter Same Files(" + no + ")");
+                                            no++;
+                                        }
                                     }
+                                    Directory.CreateDirectory(folderpath);
                                 }
-                                Directory.CreateDirectory(folderpath);
+                                else if (savedestinationuser)
+                                {
+                                    string ab = textBox2.Text;
+                                    folderpath = Path.Combine(ab, "ELTETIX Excel Converter Same Files");
+                                    if (Directory.Exists(folderpath))
+                                    {
+                                        int no = 1;
+                                        while (Directory.Exists(folderpath))
+                                        {
+                                            folderpath = Path.Combine(ab, "ELTETIX Excel Converter Same Files(" + no + ")");
+                                            no++;
+                                        }
+                                    }
+                                    Directory.CreateDirectory(folderpath);
+                                }
+                                if (savespecifiednotcon)
+                                {
+                                    sourcePath = Path.Combine(browsesourcepath, "ELTETIX Excel Converter Not Converted Files");
+                                    if (Directory.Exists(sourcePath))
+                                    {
+                                        int no = 1;
+                                        while (Directory.Exists(sourcePath))
+                                        {
+                                            sourcePath = Path.Combine(browsesourcepath, "ELTETIX Excel Converter Not Converted Files(" + no + ")");
+                                            no++;
+                                        }
+                                    }
+                                    Directory.CreateDirectory(sourcePath);
+                                }
+                                if (saveatdesnotcon)
+                                {
+                                    string path = textBox2.Text;
+                                    sourcePath = Path.Combine(path, "ELTETIX Excel Converter Not Converted Files");
+                                    if (Directory.Exists(sourcePath))
+                                    {
+                                        int no = 1;
+                                        while (Directory.Exists(sourcePath))
+                                        {
+                                            sourcePath = Path.Combine(path, "ELTETIX Excel Converter Not Converted Files(" + no + ")");
+                                            no++;
+                                        }
+                                    }
+                                    Directory.CreateDirectory(sourcePath);
+                                }
                             }
-                            else if (savedestinationuser)
+                            catch (IOException)
                             {
-                                string ab = textBox2.Text;
-                                folderpath = Path.Combine(ab, "ELTETIX Excel Converter Same Files");
-                                if (Directory.Exists(folderpath))
-                                {
-                                    int no = 1;
-                                    while (Directory.Exists(folderpath))
-                                    {
-                                        folderpath = Path.Combine(ab, "ELTETIX Excel Converter Same Files(" + no + ")");
-                                        no++;
-                                    }
-                                }
-                                Directory.CreateDirectory(folderpath);
-                            }
-                            if (savespecifiednotcon)
-                            {
-                                sourcePath = Path.Combine(browsesourcepath, "ELTETIX Excel Converter Not Converted Files");
-                                if (Directory.Exists(sourcePath))
-                                {
-                                    int no = 1;
-                                    while (Directory.Exists(sourcePath))
-                                    {
-                                        sourcePath = Path.Combine(browsesourcepath, "ELTETIX Excel Converter Not Converted Files(" + no + ")");
-                                        no++;
-                                    }
-                                }
-                                Directory.CreateDirectory(sourcePath);
-                            }
-                            if (saveatdesnotcon)
-                            {
-                                string path = textBox2.Text;
-                                sourcePath = Path.Combine(path, "ELTETIX Excel Converter Not Converted Files");
-                                if (Directory.Exists(sourcePath))
-                                {
-                                    int no = 1;
-                                    while (Directory.Exists(sourcePath))
-                                    {
-                                        sourcePath = Path.Combine(path, "ELTETIX Excel Converter Not Converted Files(" + no + ")");
-                                        no++;
-                                    }
-                                }
-                                Directory.CreateDirectory(sourcePath);
+                                MessageBox.Show("Can not create a New folder in the Destination drive." + Environment.NewLine + " Either destination drive is inaccesible or there is no free space available in drive to create New folder.", "Message",
+                                MessageBoxButtons.OK, MessageBoxIcon.Information);
+                                return;
                             }
 
                             if (xls)
@@ -567,9 +577,7 @@ MessageBoxButtons.OK, MessageBoxIcon.Information);
                             cl.label5.Text = "Files Of Same Extension:" + listBox4.Items.Count.ToString();
                             cl.label6.Text = "Not Found Files:" + notfoundfile.Count.ToString();
                             cl.ShowDialog();
-                            // After the log closes, the handler returns directly. There is no
-                            // try/catch around this path, so folder creation errors propagate to
-                            // the caller.
+                            // After the log closes, the handler returns directly.
                             return;
                         }
                     }
@@ -758,11 +766,13 @@ MessageBoxButtons.OK, MessageBoxIcon.Information);
                                     }
                                     catch (FileNotFoundException)
                                     {
+                                        timer1.Stop();
                                         MessageBox.Show("Can not create a New folder in the Destination drive." + Environment.NewLine + " Either destination drive is inaccesible or there is no free space available in drive to create New folder.", "Message",
                                         MessageBoxButtons.OK, MessageBoxIcon.Information);
                                     }
                                     catch (IOException)
                                     {
+                                        timer1.Stop();
                                         MessageBox.Show("Can not create a New folder in the Destination drive." + Environment.NewLine + " Either destination drive is inaccesible or there is no free space available in drive to create New folder.", "Message",
                                         MessageBoxButtons.OK, MessageBoxIcon.Information);
                                         stopsavingcon = true;
@@ -806,8 +816,8 @@ MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
                 else
                 {
-                    // The conversion runs without a chosen destination. No try/catch surrounds the
-                    // folder creation, so an IO failure propagates out of the click handler.
+                    // The conversion runs without a chosen destination. A folder that cannot be
+                    // created shows a message and ends the handler.
                     Demo n = new Demo();
                     if (n.ShowDialog() == DialogResult.Yes)
                     {
@@ -822,64 +832,73 @@ MessageBoxButtons.OK, MessageBoxIcon.Information);
                         {
                             tobeconverted.Add(s);
                         }
-                        if (savesameselected)
+                        try
                         {
-                            folderpath = Path.Combine(browsepath, "ELTETIX Excel Converter Same Files");
-                            if (Directory.Exists(folderpath))
+                            if (savesameselected)
                             {
-                                int no = 1;
-                                while (Directory.Exists(folderpath))
+                                folderpath = Path.Combine(browsepath, "ELTETIX Excel Converter Same Files");
+                                if (Directory.Exists(folderpath))
                                 {
-                                    folderpath = Path.Combine(browsepath, "ELTETIX Excel Converter Same Files(" + no + ")");
-                                    no++;
+                                    int no = 1;
+                                    while (Directory.Exists(folderpath))
+                                    {
+                                        folderpath = Path.Combine(browsepath, "ELTETIX Excel Converter Same Files(" + no + ")");
+                                        no++;
+                                    }
                                 }
+                                Directory.CreateDirectory(folderpath);
                             }
-                            Directory.CreateDirectory(folderpath);
-                        }
-                        else if (savedestinationuser)
-                        {
-                            string ab = textBox2.Text;
-                            folderpath = Path.Combine(ab, "ELTETIX Excel Converter Same Files");
-                            if (Directory.Exists(folderpath))
+                            else if (savedestinationuser)
                             {
-                                int no = 1;
-                                while (Directory.Exists(folderpath))
+                                string ab = textBox2.Text;
+                                folderpath = Path.Combine(ab, "ELTETIX Excel Converter Same Files");
+                                if (Directory.Exists(folderpath))
                                 {
-                                    folderpath = Path.Combine(ab, "ELTETIX Excel Converter Same Files(" + no + ")");
-                                    no++;
+                                    int no = 1;
+                                    while (Directory.Exists(folderpath))
+                                    {
+                                        folderpath = Path.Combine(ab, "ELTETIX Excel Converter Same Files(" + no + ")");
+                                        no++;
+                                    }
                                 }
+                                Directory.CreateDirectory(folderpath);
                             }
-                            Directory.CreateDirectory(folderpath);
-                        }
-                        if (savespecifiednotcon)
-                        {
-                            sourcePath = Path.Combine(browsesourcepath, "ELTETIX Excel Converter Not Converted Files");
-                            if (Directory.Exists(sourcePath))
+                            if (savespecifiednotcon)
                             {
-                                int no = 1;
-                                while (Directory.Exists(sourcePath))
+                                sourcePath = Path.Combine(browsesourcepath, "ELTETIX Excel Converter Not Converted Files");
+                                if (Directory.Exists(sourcePath))
                                 {
-                                    sourcePath = Path.Combine(browsesourcepath, "ELTETIX Excel Converter Not Converted Files(" + no + ")");
-                                    no++;
+                                    int no = 1;
+                                    while (Directory.Exists(sourcePath))
+                                    {
+                                        sourcePath = Path.Combine(browsesourcepath, "ELTETIX Excel Converter Not Converted Files(" + no + ")");
+                                        no++;
+                                    }
                                 }
+                                Directory.CreateDirectory(sourcePath);
                             }
-                            Directory.CreateDirectory(sourcePath);
-                        }
 
-                        if (saveatdesnotcon)
-                        {
-                            string path = textBox2.Text;
-                            sourcePath = Path.Combine(path, "ELTETIX Excel Converter Not Converted Files");
-                            if (Directory.Exists(sourcePath))
+                            if (saveatdesnotcon)
                             {
-                                int no = 1;
-                                while (Directory.Exists(sourcePath))
+                                string path = textBox2.Text;
+                                sourcePath = Path.Combine(path, "ELTETIX Excel Converter Not Converted Files");
+                                if (Directory.Exists(sourcePath))
                                 {
-                                    sourcePath = Path.Combine(path, "ELTETIX Excel Converter Not Converted Files(" + no + ")");
-                                    no++;
+                                    int no = 1;
+                                    while (Directory.Exists(sourcePath))
+                                    {
+                                        sourcePath = Path.Combine(path, "ELTETIX Excel Converter Not Converted Files(" + no + ")");
+                                        no++;
+                                    }
                                 }
+                                Directory.CreateDirectory(sourcePath);
                             }
-                            Directory.CreateDirectory(sourcePath);
+                        }
+                        catch (IOException)
+                        {
+                            MessageBox.Show("Can not create a New folder in the Destination drive." + Environment.NewLine + " Either destination drive is inaccesible or there is no free space available in drive to create New folder.", "Message",
+                            MessageBoxButtons.OK, MessageBoxIcon.Information);
+                            return;
                         }
 
                         // Here timer1 starts only after the side folders are created, so time

@@ -93,29 +93,35 @@ namespace TorteDex
             if (Width <= 0 || Height <= 0)
                 return;
 
+            if (path != null)
+                path.Dispose();
             path = new GraphicsPath();
 
             path.AddRectangle(new Rectangle(0, 0, Width, Height));
 
             // Clips the control to its own client rectangle, for example 200 by 100 covers exactly
             // the 200 by 100 pixels.
+            Region oldregion = Region;
             Region = new Region(path);
+            if (oldregion != null)
+                oldregion.Dispose();
 
             base.OnResize(e);
         }
         protected override void OnPaint(PaintEventArgs e)
         {
-            // Nothing is painted when no background image is set.
-            if (backgroundImage != null)
+            // Nothing is painted when no background image is set, or before the first resize has
+            // made the path.
+            if (backgroundImage != null && path != null)
             {
-                Bitmap mybitmap = new Bitmap(backgroundImage);
-
-                TextureBrush tb = new TextureBrush(mybitmap, WrapMode.Tile);
-                Pen p = new Pen(Color.Black);
-
-                // Tiling starts at the control's origin and repeats the picture across the whole
-                // path.
-                e.Graphics.FillPath(tb, path);
+                using (Bitmap mybitmap = new Bitmap(backgroundImage))
+                using (TextureBrush tb = new TextureBrush(mybitmap, WrapMode.Tile))
+                using (Pen p = new Pen(Color.Black))
+                {
+                    // Tiling starts at the control's origin and repeats the picture across the
+                    // whole path.
+                    e.Graphics.FillPath(tb, path);
+                }
             }
         }
     }

@@ -38,7 +38,14 @@ namespace TorteDex.Tests
                 d.Get<Button>("button5").PerformClick();
                 Assert.Contains("Please browse a folder to save files", d.Seen.Last());
 
+                // A side folder that cannot be made, under a file, is told and ends the click.
                 d.Get<RadioButton>("radioButton1").Checked = true;
+                d.Get<ComboBox>("comboBox3").SelectedIndex = 1;
+                d.Get<TextBox>("textBox1").Text = source;
+                d.Get<Button>("button5").PerformClick();
+                Assert.Contains("Can not create a New folder", d.Seen.Last());
+
+                d.Get<ComboBox>("comboBox3").SelectedIndex = 0;
                 d.Answer = f => f is Demo ? "No" : "OK";
                 d.Get<Button>("button5").PerformClick();
                 Assert.StartsWith("Demo", d.Seen.Last());
