@@ -201,13 +201,13 @@ using Excel = Microsoft.Office.Interop.Excel;
                                         // recorded as not found and removed from the limit. The
                                         // progress bar still advances past it.
                                         notfoundfile.Add(Filename);
+                                        xlWorkBook = null;
                                         convlimit.Remove(Filename);
                                         e.Window.IncrementMar = inc;
                                     }
 
-                                    // xlWorkBook is null here only when no workbook was opened,
-                                    // because each successful pass sets it back to null after
-                                    // release.
+                                    // xlWorkBook is null here when no workbook was opened: a
+                                    // missing file clears it above.
                                     if (xlWorkBook != null)
                                     {
                                         for (int x = 1; x <= xlWorkBook.Worksheets.Count; x++)
@@ -645,6 +645,7 @@ using Excel = Microsoft.Office.Interop.Excel;
                                     else
                                     {
                                         notfoundfile.Add(Filename);
+                                        xlWorkBook = null;
                                         convlimit.Remove(Filename);
                                         e.Window.IncrementMar = inc;
                                     }

@@ -176,9 +176,10 @@ using Excel = Microsoft.Office.Interop.Excel;
                                 else
                                 {
                                     // A missing file is recorded and still advances the progress
-                                    // bar. xlWorkBook is null here because the previous file
-                                    // released it, so the conversion block below is skipped.
+                                    // bar. xlWorkBook is cleared, so the conversion block below is
+                                    // skipped.
                                     notfoundfile.Add(Filename);
+                                    xlWorkBook = null;
                                     convlimit.Remove(Filename);
                                     
                                     e.Window.IncrementMar = inc;
@@ -614,6 +615,7 @@ using Excel = Microsoft.Office.Interop.Excel;
                                 else
                                 {
                                     notfoundfile.Add(Filename);
+                                    xlWorkBook = null;
                                     convlimit.Remove(Filename);
                                    
                                     e.Window.IncrementMar = inc;
