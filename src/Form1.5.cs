@@ -413,7 +413,7 @@ namespace TorteDex
                                             ISheet sheet1 = workbook.CreateSheet(sheetName);
                                             // The older binary format holds at most 65536 rows and
                                             // 256 columns, so larger tables are cut to fit. Row
-                                            // and column indices run from 0 up to these bounds.
+                                            // and column indices run from 0 to below these bounds.
                                             if (dt.Rows.Count >= 65536)
                                             {
                                                 rows2 = 65536;
