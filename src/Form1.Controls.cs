@@ -24,7 +24,7 @@ namespace TorteDex
         [DllImport("user32.dll", CharSet = CharSet.Auto)]
         private static extern IntPtr SendMessage(IntPtr hWnd, UInt32 Msg, IntPtr wParam, IntPtr lParam);
 
-        private picturebox1 header;
+        private TiledPictureBox header;
         private CheckedListBox checkedListBox1;
         private ListBox listBox3;
         private ListBox listBox4;
@@ -90,7 +90,7 @@ namespace TorteDex
 
         private void InitializeComponent()
         {
-            this.header = new picturebox1();
+            this.header = new TiledPictureBox();
             this.checkedListBox1 = new CheckedListBox();
             this.listBox2 = new ListBox();
             this.listBox3 = new ListBox();

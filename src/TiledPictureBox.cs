@@ -8,7 +8,7 @@ namespace TorteDex
     /// Panel that paints its own background by tiling backgroundImage over a rectangular clip path;
     /// nothing else is drawn, so the border and image settings only trigger redraws.
     /// </summary>
-    public class picturebox1 : UserControl
+    public class TiledPictureBox : UserControl
     {
         private GraphicsPath path;
         private Image image;
@@ -17,7 +17,7 @@ namespace TorteDex
         private DashStyle _borderstyle;
         private int _borderwidth = 1;
         private Color _bordercolor = Color.Black;
-        public picturebox1()
+        public TiledPictureBox()
         {
             BackColor = Color.Transparent;
             SetStyle(ControlStyles.SupportsTransparentBackColor, true);
