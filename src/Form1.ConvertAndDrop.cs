@@ -1,15 +1,8 @@
-using Excel;
 using System;
-using System.Data;
 using System.Diagnostics;
 using System.IO;
 using System.Windows.Forms;
-using NPOI.HSSF.UserModel;
-using NPOI.SS.UserModel;
-using NPOI.XSSF.UserModel;
 using Microsoft.Win32;
-using System.Linq;
-using Jacksonsoft;
 
 namespace TorteDex
 {

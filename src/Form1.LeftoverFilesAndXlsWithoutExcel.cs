@@ -1,18 +1,12 @@
 using System;
-using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Windows.Forms;
 using Excel;
 using NPOI.HSSF.UserModel;
-using NPOI.HSSF.Util;
-using NPOI.POIFS.FileSystem;
 using NPOI.SS.UserModel;
-using System.Drawing.Imaging;
 using OfficeOpenXml;
 using Jacksonsoft;
-using Microsoft.Win32;
-using System.Security.Cryptography;
 using Microsoft.VisualBasic.FileIO;
 namespace TorteDex
 {

@@ -1,10 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Windows.Forms;
-using TorteDex;
-using System.Linq;
-using OfficeOpenXml;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 

@@ -1,15 +1,10 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Windows.Forms;
-using System.Data;
-using System.Runtime.InteropServices;
 using Excel;
 using Jacksonsoft;
-using NPOI.HSSF.Util;
 using NPOI.HSSF.UserModel;
 using NPOI.SS.UserModel;
-using System.Data.OleDb;
 namespace TorteDex
 {
     public partial class Form1 : Form
@@ -77,7 +72,7 @@ namespace TorteDex
                                     stream.Close();
                                     excelReader.IsFirstRowAsColumnNames = false;
                                     result = excelReader.AsDataSet();
-                                    ((IDisposable)excelReader).Dispose();
+                                    excelReader.Dispose();
                                     excelReader = null;
                                 }
                                 catch

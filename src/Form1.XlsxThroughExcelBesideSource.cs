@@ -5,14 +5,6 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using System.Diagnostics;
 
-using NPOI.HSSF.UserModel;
-using NPOI.SS.UserModel;
-using System.Configuration.Assemblies;
-using Microsoft.Win32;
-using NPOI.POIFS.FileSystem;
-
-using OfficeOpenXml;
-
 namespace TorteDex
 {
 using Excel = Microsoft.Office.Interop.Excel;
@@ -44,7 +36,7 @@ using Excel = Microsoft.Office.Interop.Excel;
                         // process in the later snapshot that is not in this one is taken as the
                         // new server, and its id is kept for KillProcess.
                         Process[] pro1 = Process.GetProcessesByName("Excel");
-                        xlApp = new Microsoft.Office.Interop.Excel.ApplicationClass(); ;
+                        xlApp = new Microsoft.Office.Interop.Excel.ApplicationClass();
                         Process[] pro2 = Process.GetProcessesByName("Excel");
                         int n = 0;
                         // With one or no process afterwards, n stays 0 and pro2[0] is taken. If
@@ -142,8 +134,8 @@ using Excel = Microsoft.Office.Interop.Excel;
                             break;
                         }
                         Filename = tobeconverted[i].ToString();
-                        path1 = Path.GetDirectoryName(@Filename);
-                        string filename1 = Path.GetFileNameWithoutExtension(@Filename);
+                        path1 = Path.GetDirectoryName(Filename);
+                        string filename1 = Path.GetFileNameWithoutExtension(Filename);
                         e.Window.Message = "Converting Files:" + Filename; e.Window.MessageText = "Count:" + (i + 1) + "/" + tobeconverted.Count;
 
 
@@ -336,7 +328,7 @@ using Excel = Microsoft.Office.Interop.Excel;
                                             try
                                             {
                                                 Process[] pro1 = Process.GetProcessesByName("Excel");
-                                                xlApp = new Microsoft.Office.Interop.Excel.ApplicationClass(); ;
+                                                xlApp = new Microsoft.Office.Interop.Excel.ApplicationClass();
                                                 Process[] pro2 = Process.GetProcessesByName("Excel");
                                                 int n = 0;
                                                 if (pro2.Length > 1)
@@ -385,7 +377,7 @@ using Excel = Microsoft.Office.Interop.Excel;
                                                     try
                                                     {
                                                         Process[] pro1 = Process.GetProcessesByName("Excel");
-                                                        xlApp = new Microsoft.Office.Interop.Excel.ApplicationClass(); ;
+                                                        xlApp = new Microsoft.Office.Interop.Excel.ApplicationClass();
                                                         Process[] pro2 = Process.GetProcessesByName("Excel");
                                                         int n = 0;
                                                         if (pro2.Length > 1)
@@ -506,7 +498,7 @@ using Excel = Microsoft.Office.Interop.Excel;
                     try
                     {
                         Process[] pro1 = Process.GetProcessesByName("Excel");
-                        xlApp = new Microsoft.Office.Interop.Excel.ApplicationClass(); ;
+                        xlApp = new Microsoft.Office.Interop.Excel.ApplicationClass();
                         Process[] pro2 = Process.GetProcessesByName("Excel");
                         int n = 0;
                         if (pro2.Length > 1)
@@ -591,8 +583,8 @@ using Excel = Microsoft.Office.Interop.Excel;
                             break;
                         }
                         Filename = tobeconverted[i].ToString();
-                        path1 = Path.GetDirectoryName(@Filename);
-                        string filename1 = Path.GetFileNameWithoutExtension(@Filename);
+                        path1 = Path.GetDirectoryName(Filename);
+                        string filename1 = Path.GetFileNameWithoutExtension(Filename);
                         e.Window.Message = "Converting Files:" + Filename; e.Window.MessageText = "Count:" + (i + 1) + "/" + tobeconverted.Count;
 
                         inc++;
@@ -739,7 +731,7 @@ using Excel = Microsoft.Office.Interop.Excel;
                                             try
                                             {
                                                 Process[] pro1 = Process.GetProcessesByName("Excel");
-                                                xlApp = new Microsoft.Office.Interop.Excel.ApplicationClass(); ;
+                                                xlApp = new Microsoft.Office.Interop.Excel.ApplicationClass();
                                                 Process[] pro2 = Process.GetProcessesByName("Excel");
                                                 int n = 0;
                                                 if (pro2.Length > 1)
@@ -785,7 +777,7 @@ using Excel = Microsoft.Office.Interop.Excel;
                                                     try
                                                     {
                                                         Process[] pro1 = Process.GetProcessesByName("Excel");
-                                                        xlApp = new Microsoft.Office.Interop.Excel.ApplicationClass(); ;
+                                                        xlApp = new Microsoft.Office.Interop.Excel.ApplicationClass();
                                                         Process[] pro2 = Process.GetProcessesByName("Excel");
                                                         int n = 0;
                                                         if (pro2.Length > 1)

@@ -1,7 +1,4 @@
 using System;
-using System.Collections.Generic;
-using System.Data;
-using System.Linq;
 using System.Windows.Forms;
 using System.IO;
 
@@ -88,7 +85,7 @@ namespace TorteDex
                                     excelReader.Dispose();
                                     excelReader = null;
                                 }
-                                catch (Exception ex)
+                                catch (Exception)
                                 {
                                     try
                                     {
@@ -211,7 +208,7 @@ namespace TorteDex
                                                                             w.Cells[rowIndex1, colIndex1].Value = st2;
                                                                             coun = 0;
                                                                         }
-                                                                        catch (Exception ex)
+                                                                        catch (Exception)
                                                                         {
                                                                             // A value shorter than 2 characters makes Remove
                                                                             // throw. The cell is left empty and the demo counter
@@ -302,7 +299,7 @@ namespace TorteDex
                                                                             w.Cells[rowIndex, colIndex].Value = st2;
                                                                             cou = 0;
                                                                         }
-                                                                        catch (Exception ex)
+                                                                        catch (Exception)
                                                                         {
                                                                             cou = 0;
                                                                         }
@@ -375,7 +372,7 @@ namespace TorteDex
                                                                             w.Cells[rowIndex, colIndex].Value = st2;
                                                                             cou = 0;
                                                                         }
-                                                                        catch (Exception ex)
+                                                                        catch (Exception)
                                                                         {
                                                                             cou = 0;
                                                                         }
@@ -447,7 +444,7 @@ namespace TorteDex
                                                                         w.Cells[rowIndex, colIndex].Value = st2;
                                                                         cou = 0;
                                                                     }
-                                                                    catch (Exception ex)
+                                                                    catch (Exception)
                                                                     {
                                                                         cou = 0;
                                                                     }
@@ -577,7 +574,7 @@ namespace TorteDex
                                                                                 w.Cells[rowIndex1, colIndex1].Value = st2;
                                                                                 coun = 0;
                                                                             }
-                                                                            catch (Exception ex)
+                                                                            catch (Exception)
                                                                             {
                                                                                 // A value shorter than 2 characters leaves the cell
                                                                                 // empty. The counter still resets, just as in the
@@ -592,7 +589,7 @@ namespace TorteDex
                                                                         }
                                                                         colIndex1++;
                                                                     }
-                                                                    catch (Exception ex)
+                                                                    catch (Exception)
                                                                     {
                                                                     }
                                                                 }
@@ -642,7 +639,7 @@ namespace TorteDex
                                                                                 w.Cells[rowIndex, colIndex].Value = st2;
                                                                                 cou = 0;
                                                                             }
-                                                                            catch (Exception ex)
+                                                                            catch (Exception)
                                                                             {
                                                                                 cou = 0;
                                                                             }
@@ -654,7 +651,7 @@ namespace TorteDex
                                                                         }
                                                                         colIndex++;
                                                                     }
-                                                                    catch (Exception ex)
+                                                                    catch (Exception)
                                                                     {
                                                                     }
                                                                 }
@@ -705,7 +702,7 @@ namespace TorteDex
                                                                                 w.Cells[rowIndex, colIndex].Value = st2;
                                                                                 cou = 0;
                                                                             }
-                                                                            catch (Exception ex)
+                                                                            catch (Exception)
                                                                             {
                                                                                 cou = 0;
                                                                             }
@@ -717,7 +714,7 @@ namespace TorteDex
                                                                         }
                                                                         colIndex++;
                                                                     }
-                                                                    catch (Exception ex)
+                                                                    catch (Exception)
                                                                     {
                                                                     }
                                                                 }
@@ -767,7 +764,7 @@ namespace TorteDex
                                                                             w.Cells[rowIndex, colIndex].Value = st2;
                                                                             cou = 0;
                                                                         }
-                                                                        catch (Exception ex)
+                                                                        catch (Exception)
                                                                         {
                                                                             cou = 0;
                                                                         }
@@ -779,7 +776,7 @@ namespace TorteDex
                                                                     }
                                                                     colIndex++;
                                                                 }
-                                                                catch (Exception ex)
+                                                                catch (Exception)
                                                                 {
                                                                 }
                                                             }
@@ -810,13 +807,13 @@ namespace TorteDex
                                 e.Window.IncrementMar = inc;
                             }
                         }
-                        catch (OutOfMemoryException ex)
+                        catch (OutOfMemoryException)
                         {
                             // Recorded as not converted; it stays counted toward the cap.
                             savenotconverted(path);
                             e.Window.IncrementMar = inc;
                         }
-                        catch (FileNotFoundException ex)
+                        catch (FileNotFoundException)
                         {
                             // A FileNotFoundException or IOException while reading or saving is
                             // taken as a destination problem, and the whole batch stops. These two
@@ -825,7 +822,7 @@ namespace TorteDex
                             MessageBox.Show("Unable to continue saving converted data" + System.Environment.NewLine + " Either destination drive is inaccesible or there is no free space available in drive to save converted data", "Message", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                             break;
                         }
-                        catch (System.IO.IOException ex)
+                        catch (System.IO.IOException)
                         {
                             MessageBox.Show("Unable to continue saving converted data" + System.Environment.NewLine + " Either destination drive is inaccesible or there is no free space available in drive to save converted data", "Message", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                             break;

@@ -1,13 +1,9 @@
 using System;
-using System.Collections.Generic;
 using System.Data;
 using System.IO;
-using System.Runtime;
 using System.Windows.Forms;
 using Excel;
 using Jacksonsoft;
-using Microsoft.VisualBasic;
-using Microsoft.Win32;
 using NPOI.HSSF.UserModel;
 using NPOI.SS.UserModel;
 using OfficeOpenXml;

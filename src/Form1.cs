@@ -13,24 +13,23 @@ namespace TorteDex
         /// </summary>
         private void savexsldiffersheet(string savefilename)
         {
-            Microsoft.Office.Interop.Excel.Worksheet worksheet = (Microsoft.Office.Interop.Excel.Worksheet)null;
             Range usedRange = this.ws.UsedRange;
-            double count = (double)usedRange.Rows.Count;
+            double count = usedRange.Rows.Count;
             int chunkSize = 65537;
             int startRow = chunkSize;
             int endRow = (chunkSize - 1) * 2;
             // Each extra sheet takes the next 65536 rows. For 200000 used rows that is
             // 199999 / 65536 = 3.05, so 3 sheets; fewer than 65537 rows adds none.
-            int extraSheets = (int)((count - 1) / (double)(chunkSize - 1));
+            int extraSheets = (int)((count - 1) / (chunkSize - 1));
             // Each pass copies a block of 65536 rows: pass 1 copies rows 65537 to 131072, and pass
             // 2 copies rows 131073 to 196608.
             for (int index = 1; index <= extraSheets; ++index)
             {
-                Microsoft.Office.Interop.Excel.Range entireRow = this.ws.get_Range((object)("A" + (object)startRow), (object)("A" + (object)endRow)).EntireRow;
-                worksheet = (Microsoft.Office.Interop.Excel.Worksheet)this.xlWorkBook.Worksheets.Add(Type.Missing, Type.Missing, Type.Missing, Type.Missing);
+                Range entireRow = this.ws.get_Range("A" + startRow, "A" + endRow).EntireRow;
+                Worksheet worksheet = (Worksheet)this.xlWorkBook.Worksheets.Add(Type.Missing, Type.Missing, Type.Missing, Type.Missing);
                 // Moving the new sheet after the current last one keeps the blocks in row order.
-                worksheet.Move(Type.Missing, (object)this.xlWorkBook.Worksheets[(object)this.xlWorkBook.Worksheets.Count]);
-                Microsoft.Office.Interop.Excel.Range range = worksheet.get_Range((object)"A1", (object)"A1");
+                worksheet.Move(Type.Missing, this.xlWorkBook.Worksheets[this.xlWorkBook.Worksheets.Count]);
+                Range range = worksheet.get_Range("A1", "A1");
                 // Whole rows are copied so every column of the block reaches the new sheet,
                 // pasted with A1 alone as the target so the paste takes the block's own shape.
                 entireRow.Copy(Type.Missing);
@@ -41,14 +40,14 @@ namespace TorteDex
             }
             // With no user-chosen folder, nothing is saved; the sheets added above stay only in
             // the open workbook.
-            if (!(this.selecteduserpath != string.Empty))
+            if (this.selecteduserpath == string.Empty)
                 return;
             string path = System.IO.Path.Combine(this.dirpath, savefilename + ".xls");
             string renamedPath = System.IO.Path.Combine(this.dirpath, savefilename + "_1.xls");
             int suffix = 1;
             // Tries _1, _2, … until a name is free, so renamedPath never points at an existing
             // file.
-            for (; System.IO.File.Exists(renamedPath); renamedPath = System.IO.Path.Combine(this.dirpath, savefilename + "_" + (object)suffix + ".xls"))
+            for (; System.IO.File.Exists(renamedPath); renamedPath = System.IO.Path.Combine(this.dirpath, savefilename + "_" + suffix + ".xls"))
                 ++suffix;
             if (System.IO.File.Exists(path))
             {
@@ -67,14 +66,14 @@ namespace TorteDex
                     this.xlApp.DisplayAlerts = false;
                     this.xlApp.EnableEvents = false;
                     // xlWorkbookNormal writes the 97-2003 .xls format.
-                    this.xlWorkBook.SaveAs((object)path, (object)XlFileFormat.xlWorkbookNormal, Missing.Value, Missing.Value, false, false, XlSaveAsAccessMode.xlExclusive, false, false, Missing.Value, Missing.Value, Missing.Value);
+                    this.xlWorkBook.SaveAs(path, XlFileFormat.xlWorkbookNormal, Missing.Value, Missing.Value, false, false, XlSaveAsAccessMode.xlExclusive, false, false, Missing.Value, Missing.Value, Missing.Value);
                     this.savedpath = path;
                 }
                 else if (this.rename)
                 {
                     this.stopask = false;
                     this.xlApp.DisplayAlerts = false;
-                    this.xlWorkBook.SaveAs((object)renamedPath, (object)XlFileFormat.xlWorkbookNormal, Missing.Value, Missing.Value, false, false, XlSaveAsAccessMode.xlExclusive, false, false, Missing.Value, Missing.Value, Missing.Value);
+                    this.xlWorkBook.SaveAs(renamedPath, XlFileFormat.xlWorkbookNormal, Missing.Value, Missing.Value, false, false, XlSaveAsAccessMode.xlExclusive, false, false, Missing.Value, Missing.Value, Missing.Value);
                     this.savedpath = renamedPath;
                 }
                 else
@@ -85,7 +84,7 @@ namespace TorteDex
                     // next existing file.
                     this.stopask = true;
                     this.xlApp.DisplayAlerts = false;
-                    this.xlWorkBook.SaveAs((object)renamedPath, (object)XlFileFormat.xlWorkbookNormal, Missing.Value, Missing.Value, false, false, XlSaveAsAccessMode.xlExclusive, false, false, Missing.Value, Missing.Value, Missing.Value);
+                    this.xlWorkBook.SaveAs(renamedPath, XlFileFormat.xlWorkbookNormal, Missing.Value, Missing.Value, false, false, XlSaveAsAccessMode.xlExclusive, false, false, Missing.Value, Missing.Value, Missing.Value);
                     this.savedpath = renamedPath;
                 }
             }
@@ -94,7 +93,7 @@ namespace TorteDex
                 // The workbook is marked saved before SaveAs so no save prompt appears.
                 this.xlWorkBook.Saved = true;
                 this.xlApp.DisplayAlerts = false;
-                this.xlWorkBook.SaveAs((object)path, (object)XlFileFormat.xlWorkbookNormal, Missing.Value, Missing.Value, false, false, XlSaveAsAccessMode.xlExclusive, false, false, Missing.Value, Missing.Value, Missing.Value);
+                this.xlWorkBook.SaveAs(path, XlFileFormat.xlWorkbookNormal, Missing.Value, Missing.Value, false, false, XlSaveAsAccessMode.xlExclusive, false, false, Missing.Value, Missing.Value, Missing.Value);
                 this.savedpath = path;
             }
         }
@@ -105,34 +104,33 @@ namespace TorteDex
         /// </summary>
         private void saveselfxsldiffersheet(string savefilename)
         {
-            Microsoft.Office.Interop.Excel.Worksheet worksheet = (Microsoft.Office.Interop.Excel.Worksheet)null;
             Range usedRange = this.ws.UsedRange;
-            double count = (double)usedRange.Rows.Count;
+            double count = usedRange.Rows.Count;
             int chunkSize = 65537;
             int startRow = chunkSize;
             int endRow = (chunkSize - 1) * 2;
-            int extraSheets = (int)((count - 1) / (double)(chunkSize - 1));
+            int extraSheets = (int)((count - 1) / (chunkSize - 1));
             for (int index = 1; index <= extraSheets; ++index)
             {
-                Microsoft.Office.Interop.Excel.Range entireRow = this.ws.get_Range((object)("A" + (object)startRow), (object)("A" + (object)endRow)).EntireRow;
-                worksheet = (Microsoft.Office.Interop.Excel.Worksheet)this.xlWorkBook.Worksheets.Add(Type.Missing, Type.Missing, Type.Missing, Type.Missing);
-                worksheet.Move(Type.Missing, (object)this.xlWorkBook.Worksheets[(object)this.xlWorkBook.Worksheets.Count]);
-                Microsoft.Office.Interop.Excel.Range range = worksheet.get_Range((object)"A1", (object)"A1");
+                Range entireRow = this.ws.get_Range("A" + startRow, "A" + endRow).EntireRow;
+                Worksheet worksheet = (Worksheet)this.xlWorkBook.Worksheets.Add(Type.Missing, Type.Missing, Type.Missing, Type.Missing);
+                worksheet.Move(Type.Missing, this.xlWorkBook.Worksheets[this.xlWorkBook.Worksheets.Count]);
+                Range range = worksheet.get_Range("A1", "A1");
                 entireRow.Copy(Type.Missing);
                 range.PasteSpecial(XlPasteType.xlPasteAll, XlPasteSpecialOperation.xlPasteSpecialOperationNone, false, false);
                 startRow = (chunkSize - 1) * (index + 1) + 1;
                 endRow = (chunkSize - 1) * (index + 2);
             }
-            string path1 = System.IO.Path.Combine(this.path1, savefilename + ".xls");
+            string path = System.IO.Path.Combine(this.path1, savefilename + ".xls");
             string renamedPath = System.IO.Path.Combine(this.path1, savefilename + "_1.xls");
             int suffix = 1;
-            for (; System.IO.File.Exists(renamedPath); renamedPath = System.IO.Path.Combine(this.path1, savefilename + "_" + (object)suffix + ".xls"))
+            for (; System.IO.File.Exists(renamedPath); renamedPath = System.IO.Path.Combine(this.path1, savefilename + "_" + suffix + ".xls"))
                 ++suffix;
             // Path.Combine on a non-empty file name never gives an empty string, so this check
             // does not stop the save.
-            if (!(path1 != string.Empty))
+            if (path == string.Empty)
                 return;
-            if (System.IO.File.Exists(path1))
+            if (System.IO.File.Exists(path))
             {
                 if (this.stopask)
                 {
@@ -143,14 +141,14 @@ namespace TorteDex
                     this.stopask = false;
                     this.xlApp.DisplayAlerts = false;
                     this.xlApp.EnableEvents = false;
-                    this.xlWorkBook.SaveAs((object)path1, (object)XlFileFormat.xlWorkbookNormal, Missing.Value, Missing.Value, false, false, XlSaveAsAccessMode.xlExclusive, false, false, Missing.Value, Missing.Value, Missing.Value);
-                    this.savedpath = path1;
+                    this.xlWorkBook.SaveAs(path, XlFileFormat.xlWorkbookNormal, Missing.Value, Missing.Value, false, false, XlSaveAsAccessMode.xlExclusive, false, false, Missing.Value, Missing.Value, Missing.Value);
+                    this.savedpath = path;
                 }
                 else if (this.rename)
                 {
                     this.stopask = false;
                     this.xlApp.DisplayAlerts = false;
-                    this.xlWorkBook.SaveAs((object)renamedPath, (object)XlFileFormat.xlWorkbookNormal, Missing.Value, Missing.Value, false, false, XlSaveAsAccessMode.xlExclusive, false, false, Missing.Value, Missing.Value, Missing.Value);
+                    this.xlWorkBook.SaveAs(renamedPath, XlFileFormat.xlWorkbookNormal, Missing.Value, Missing.Value, false, false, XlSaveAsAccessMode.xlExclusive, false, false, Missing.Value, Missing.Value, Missing.Value);
                     this.savedpath = renamedPath;
                 }
                 else
@@ -159,7 +157,7 @@ namespace TorteDex
                         return;
                     this.stopask = true;
                     this.xlApp.DisplayAlerts = false;
-                    this.xlWorkBook.SaveAs((object)renamedPath, (object)XlFileFormat.xlWorkbookNormal, Missing.Value, Missing.Value, false, false, XlSaveAsAccessMode.xlExclusive, false, false, Missing.Value, Missing.Value, Missing.Value);
+                    this.xlWorkBook.SaveAs(renamedPath, XlFileFormat.xlWorkbookNormal, Missing.Value, Missing.Value, false, false, XlSaveAsAccessMode.xlExclusive, false, false, Missing.Value, Missing.Value, Missing.Value);
                     this.savedpath = renamedPath;
                 }
             }
@@ -167,8 +165,8 @@ namespace TorteDex
             {
                 this.xlWorkBook.Saved = true;
                 this.xlApp.DisplayAlerts = false;
-                this.xlWorkBook.SaveAs((object)path1, (object)XlFileFormat.xlWorkbookNormal, Missing.Value, Missing.Value, false, false, XlSaveAsAccessMode.xlExclusive, false, false, Missing.Value, Missing.Value, Missing.Value);
-                this.savedpath = path1;
+                this.xlWorkBook.SaveAs(path, XlFileFormat.xlWorkbookNormal, Missing.Value, Missing.Value, false, false, XlSaveAsAccessMode.xlExclusive, false, false, Missing.Value, Missing.Value, Missing.Value);
+                this.savedpath = path;
             }
         }
 
@@ -202,7 +200,7 @@ namespace TorteDex
             string path = System.IO.Path.Combine(folder, savefilename + extension);
             string renamedPath = System.IO.Path.Combine(folder, savefilename + "_1" + extension);
             int suffix = 1;
-            for (; System.IO.File.Exists(renamedPath); renamedPath = System.IO.Path.Combine(folder, savefilename + "_" + (object)suffix + extension))
+            for (; System.IO.File.Exists(renamedPath); renamedPath = System.IO.Path.Combine(folder, savefilename + "_" + suffix + extension))
                 ++suffix;
             if (System.IO.File.Exists(path))
             {
@@ -220,7 +218,7 @@ namespace TorteDex
                     path = renamedPath;
             }
             this.xlApp.DisplayAlerts = false;
-            this.xlWorkBook.SaveAs((object)path, (object)format, Missing.Value, Missing.Value, false, false, XlSaveAsAccessMode.xlExclusive, false, false, Missing.Value, Missing.Value, Missing.Value);
+            this.xlWorkBook.SaveAs(path, format, Missing.Value, Missing.Value, false, false, XlSaveAsAccessMode.xlExclusive, false, false, Missing.Value, Missing.Value, Missing.Value);
             this.savedpath = path;
         }
 
@@ -256,7 +254,6 @@ namespace TorteDex
                     if (processesByName[index].Id == pid)
                         processesByName[index].Kill();
                 }
-                processesByName = (System.Diagnostics.Process[])null;
             }
             catch
             {
