@@ -58,9 +58,9 @@ using Excel = Microsoft.Office.Interop.Excel;
 
                             }
                         }
-                        Process Excelpid = processesAfter[i];
+                        Process process = processesAfter[i];
 
-                        pid = Excelpid.Id;
+                        pid = process.Id;
                     }
                     catch { }
 
@@ -223,15 +223,15 @@ using Excel = Microsoft.Office.Interop.Excel;
                                                                         j = j + 1;
                                                                         if (j == 3)
                                                                         {
-                                                                            string textvule = xlRange2.Text.ToString();
+                                                                            string cellText = xlRange2.Text.ToString();
                                                                             // The first two characters are replaced by "Demo",
                                                                             // so "Total" becomes "Demotal". A cell showing fewer
                                                                             // than two characters throws here. The catch then
                                                                             // resets the counter, so the next mark falls three
                                                                             // non-empty cells later.
-                                                                            string textvuleq = textvule.Remove(0, 2);
-                                                                            string textvuleq1 = textvuleq.Insert(0, "Demo");
-                                                                            xlWorkSheet.Cells[i1, j1] = textvuleq1;
+                                                                            string trimmedText = cellText.Remove(0, 2);
+                                                                            string demoText = trimmedText.Insert(0, "Demo");
+                                                                            xlWorkSheet.Cells[i1, j1] = demoText;
                                                                             j = 0;
                                                                         }
                                                                     }
@@ -287,10 +287,10 @@ using Excel = Microsoft.Office.Interop.Excel;
                                                                         j = j + 1;
                                                                         if (j == 3)
                                                                         {
-                                                                            string textvule = xlRange2.Text.ToString();
-                                                                            string textvuleq = textvule.Remove(0, 2);
-                                                                            string textvuleq1 = textvuleq.Insert(0, "Demo");
-                                                                            xlWorkSheet.Cells[i1, j1] = textvuleq1;
+                                                                            string cellText = xlRange2.Text.ToString();
+                                                                            string trimmedText = cellText.Remove(0, 2);
+                                                                            string demoText = trimmedText.Insert(0, "Demo");
+                                                                            xlWorkSheet.Cells[i1, j1] = demoText;
                                                                             j = 0;
                                                                         }
                                                                     }
@@ -342,10 +342,10 @@ using Excel = Microsoft.Office.Interop.Excel;
                                                                     j = j + 1;
                                                                     if (j == 3)
                                                                     {
-                                                                        string textvule = xlRange2.Text.ToString();
-                                                                        string textvuleq = textvule.Remove(0, 2);
-                                                                        string textvuleq1 = textvuleq.Insert(0, "Demo");
-                                                                        xlWorkSheet.Cells[i1, j1] = textvuleq1;
+                                                                        string cellText = xlRange2.Text.ToString();
+                                                                        string trimmedText = cellText.Remove(0, 2);
+                                                                        string demoText = trimmedText.Insert(0, "Demo");
+                                                                        xlWorkSheet.Cells[i1, j1] = demoText;
                                                                         j = 0;
                                                                     }
                                                                 }
@@ -489,9 +489,9 @@ using Excel = Microsoft.Office.Interop.Excel;
 
                                                 }
                                             }
-                                            Process Excelpid = processesAfter[k];
+                                            Process process = processesAfter[k];
 
-                                            pid = Excelpid.Id;
+                                            pid = process.Id;
                                             xlApp.Visible = false;
                                             xlApp.EnableEvents = false;
                                             xlApp.DisplayAlerts = false;
@@ -536,9 +536,9 @@ using Excel = Microsoft.Office.Interop.Excel;
 
                                                     }
                                                 }
-                                                Process Excelpid = processesAfter[k];
+                                                Process process = processesAfter[k];
 
-                                                pid = Excelpid.Id;
+                                                pid = process.Id;
                                                 xlApp.Visible = false;
                                                 xlApp.EnableEvents = false;
                                                 xlApp.DisplayAlerts = false;
@@ -656,9 +656,9 @@ using Excel = Microsoft.Office.Interop.Excel;
 
                                 }
                             }
-                            Process Excelpid = processesAfter[k];
+                            Process process = processesAfter[k];
 
-                            pid = Excelpid.Id;
+                            pid = process.Id;
                         }
                         catch { }
 
@@ -792,13 +792,13 @@ using Excel = Microsoft.Office.Interop.Excel;
                                                                             j = j + 1;
                                                                             if (j == 3)
                                                                             {
-                                                                                string textvule = xlRange2.Text.ToString();
+                                                                                string cellText = xlRange2.Text.ToString();
                                                                                 // The first two displayed characters are replaced,
                                                                                 // so "Total" becomes "Demotal". Shorter text throws
                                                                                 // and restarts the count in the catch.
-                                                                                string textvuleq = textvule.Remove(0, 2);
-                                                                                string textvuleq1 = textvuleq.Insert(0, "Demo");
-                                                                                xlWorkSheet.Cells[i1, j1] = textvuleq1;
+                                                                                string trimmedText = cellText.Remove(0, 2);
+                                                                                string demoText = trimmedText.Insert(0, "Demo");
+                                                                                xlWorkSheet.Cells[i1, j1] = demoText;
                                                                                 j = 0;
                                                                             }
                                                                         }
@@ -848,10 +848,10 @@ using Excel = Microsoft.Office.Interop.Excel;
                                                                             j = j + 1;
                                                                             if (j == 3)
                                                                             {
-                                                                                string textvule = xlRange2.Text.ToString();
-                                                                                string textvuleq = textvule.Remove(0, 2);
-                                                                                string textvuleq1 = textvuleq.Insert(0, "Demo");
-                                                                                xlWorkSheet.Cells[i1, j1] = textvuleq1;
+                                                                                string cellText = xlRange2.Text.ToString();
+                                                                                string trimmedText = cellText.Remove(0, 2);
+                                                                                string demoText = trimmedText.Insert(0, "Demo");
+                                                                                xlWorkSheet.Cells[i1, j1] = demoText;
                                                                                 j = 0;
                                                                             }
                                                                         }
@@ -901,10 +901,10 @@ using Excel = Microsoft.Office.Interop.Excel;
                                                                         j = j + 1;
                                                                         if (j == 3)
                                                                         {
-                                                                            string textvule = xlRange2.Text.ToString();
-                                                                            string textvuleq = textvule.Remove(0, 2);
-                                                                            string textvuleq1 = textvuleq.Insert(0, "Demo");
-                                                                            xlWorkSheet.Cells[i1, j1] = textvuleq1;
+                                                                            string cellText = xlRange2.Text.ToString();
+                                                                            string trimmedText = cellText.Remove(0, 2);
+                                                                            string demoText = trimmedText.Insert(0, "Demo");
+                                                                            xlWorkSheet.Cells[i1, j1] = demoText;
                                                                             j = 0;
                                                                         }
                                                                     }
@@ -1031,9 +1031,9 @@ using Excel = Microsoft.Office.Interop.Excel;
 
                                                     }
                                                 }
-                                                Process Excelpid = processesAfter[k];
+                                                Process process = processesAfter[k];
 
-                                                pid = Excelpid.Id;
+                                                pid = process.Id;
                                                 xlApp.Visible = false;
                                                 xlApp.EnableEvents = false;
                                                 xlApp.DisplayAlerts = false;
@@ -1077,9 +1077,9 @@ using Excel = Microsoft.Office.Interop.Excel;
 
                                                         }
                                                     }
-                                                    Process Excelpid = processesAfter[k];
+                                                    Process process = processesAfter[k];
 
-                                                    pid = Excelpid.Id;
+                                                    pid = process.Id;
                                                     xlApp.Visible = false;
                                                     xlApp.EnableEvents = false;
                                                     xlApp.DisplayAlerts = false;

@@ -35,32 +35,32 @@ using Excel = Microsoft.Office.Interop.Excel;
                         // Snapshot of the Excel processes before the server starts. The first
                         // process in the later snapshot that is not in this one is taken as the
                         // new server, and its id is kept for KillProcess.
-                        Process[] pro1 = Process.GetProcessesByName("Excel");
+                        Process[] before = Process.GetProcessesByName("Excel");
                         xlApp = new Microsoft.Office.Interop.Excel.ApplicationClass();
-                        Process[] pro2 = Process.GetProcessesByName("Excel");
+                        Process[] after = Process.GetProcessesByName("Excel");
                         int n = 0;
-                        // With one or no process afterwards, n stays 0 and pro2[0] is taken. If
-                        // the loop finds no new id, n ends at pro2.Length, the index throws, the
+                        // With one or no process afterwards, n stays 0 and after[0] is taken. If
+                        // the loop finds no new id, n ends at after.Length, the index throws, the
                         // empty catch swallows it, and pid keeps its previous value.
-                        if (pro2.Length > 1)
+                        if (after.Length > 1)
                         {
-                            for (n = 0; n < pro2.Length; n++)
+                            for (n = 0; n < after.Length; n++)
                             {
                                 int o;
-                                for (o = 0; o < pro1.Length; o++)
+                                for (o = 0; o < before.Length; o++)
                                 {
-                                    if (pro1[o].Id == pro2[n].Id)
+                                    if (before[o].Id == after[n].Id)
                                     {
                                         break;
                                     }
                                 }
 
-                                if (o == pro1.Length)
+                                if (o == before.Length)
                                     break;
                             }
                         }
-                        Process Y = pro2[n];
-                        pid = Y.Id;
+                        Process process = after[n];
+                        pid = process.Id;
                     }
                     catch
                     {
@@ -217,13 +217,13 @@ using Excel = Microsoft.Office.Interop.Excel;
                                                                 demo++;
                                                                 if (demo == 3)
                                                                 {
-                                                                    string mm = cCell.Text.ToString();
+                                                                    string cellText = cCell.Text.ToString();
                                                                     // Text shorter than two characters makes Remove
                                                                     // throw. The catch below then resets demo to 0, so
                                                                     // the next stamp comes three filled cells later.
-                                                                    string split = mm.Remove(0, 2);
-                                                                    string join = split.Insert(0, "Demo");
-                                                                    xlWorkSheet.Cells[rowCnt, colCnt] = join;
+                                                                    string trimmedText = cellText.Remove(0, 2);
+                                                                    string demoText = trimmedText.Insert(0, "Demo");
+                                                                    xlWorkSheet.Cells[rowCnt, colCnt] = demoText;
                                                                     demo = 0;
                                                                 }
 
@@ -327,29 +327,29 @@ using Excel = Microsoft.Office.Interop.Excel;
                                             KillProcess(pid, "Excel");
                                             try
                                             {
-                                                Process[] pro1 = Process.GetProcessesByName("Excel");
+                                                Process[] before = Process.GetProcessesByName("Excel");
                                                 xlApp = new Microsoft.Office.Interop.Excel.ApplicationClass();
-                                                Process[] pro2 = Process.GetProcessesByName("Excel");
+                                                Process[] after = Process.GetProcessesByName("Excel");
                                                 int n = 0;
-                                                if (pro2.Length > 1)
+                                                if (after.Length > 1)
                                                 {
-                                                    for (n = 0; n < pro2.Length; n++)
+                                                    for (n = 0; n < after.Length; n++)
                                                     {
                                                         int o;
-                                                        for (o = 0; o < pro1.Length; o++)
+                                                        for (o = 0; o < before.Length; o++)
                                                         {
-                                                            if (pro1[o].Id == pro2[n].Id)
+                                                            if (before[o].Id == after[n].Id)
                                                             {
                                                                 break;
                                                             }
                                                         }
 
-                                                        if (o == pro1.Length)
+                                                        if (o == before.Length)
                                                             break;
                                                     }
                                                 }
-                                                Process Y = pro2[n];
-                                                pid = Y.Id;
+                                                Process process = after[n];
+                                                pid = process.Id;
                                                 xlApp.Visible = false;
                                                 xlApp.EnableEvents = false;
                                                 xlApp.DisplayAlerts = false;
@@ -376,29 +376,29 @@ using Excel = Microsoft.Office.Interop.Excel;
                                                     KillProcess(pid, "Excel");
                                                     try
                                                     {
-                                                        Process[] pro1 = Process.GetProcessesByName("Excel");
+                                                        Process[] before = Process.GetProcessesByName("Excel");
                                                         xlApp = new Microsoft.Office.Interop.Excel.ApplicationClass();
-                                                        Process[] pro2 = Process.GetProcessesByName("Excel");
+                                                        Process[] after = Process.GetProcessesByName("Excel");
                                                         int n = 0;
-                                                        if (pro2.Length > 1)
+                                                        if (after.Length > 1)
                                                         {
-                                                            for (n = 0; n < pro2.Length; n++)
+                                                            for (n = 0; n < after.Length; n++)
                                                             {
                                                                 int o;
-                                                                for (o = 0; o < pro1.Length; o++)
+                                                                for (o = 0; o < before.Length; o++)
                                                                 {
-                                                                    if (pro1[o].Id == pro2[n].Id)
+                                                                    if (before[o].Id == after[n].Id)
                                                                     {
                                                                         break;
                                                                     }
                                                                 }
 
-                                                                if (o == pro1.Length)
+                                                                if (o == before.Length)
                                                                     break;
                                                             }
                                                         }
-                                                        Process Y = pro2[n];
-                                                        pid = Y.Id;
+                                                        Process process = after[n];
+                                                        pid = process.Id;
                                                         xlApp.Visible = false;
                                                         xlApp.EnableEvents = false;
                                                         xlApp.DisplayAlerts = false;
@@ -497,29 +497,29 @@ using Excel = Microsoft.Office.Interop.Excel;
 
                     try
                     {
-                        Process[] pro1 = Process.GetProcessesByName("Excel");
+                        Process[] before = Process.GetProcessesByName("Excel");
                         xlApp = new Microsoft.Office.Interop.Excel.ApplicationClass();
-                        Process[] pro2 = Process.GetProcessesByName("Excel");
+                        Process[] after = Process.GetProcessesByName("Excel");
                         int n = 0;
-                        if (pro2.Length > 1)
+                        if (after.Length > 1)
                         {
-                            for (n = 0; n < pro2.Length; n++)
+                            for (n = 0; n < after.Length; n++)
                             {
                                 int o;
-                                for (o = 0; o < pro1.Length; o++)
+                                for (o = 0; o < before.Length; o++)
                                 {
-                                    if (pro1[o].Id == pro2[n].Id)
+                                    if (before[o].Id == after[n].Id)
                                     {
                                         break;
                                     }
                                 }
 
-                                if (o == pro1.Length)
+                                if (o == before.Length)
                                     break;
                             }
                         }
-                        Process Y = pro2[n];
-                        pid = Y.Id;
+                        Process process = after[n];
+                        pid = process.Id;
                     }
                     catch
                     {
@@ -638,10 +638,10 @@ using Excel = Microsoft.Office.Interop.Excel;
                                                                 demo++;
                                                                 if (demo == 3)
                                                                 {
-                                                                    string mm = cCell.Text.ToString();
-                                                                    string split = mm.Remove(0, 2);
-                                                                    string join = split.Insert(0, "Demo");
-                                                                    xlWorkSheet.Cells[rowCnt, colCnt] = join;
+                                                                    string cellText = cCell.Text.ToString();
+                                                                    string trimmedText = cellText.Remove(0, 2);
+                                                                    string demoText = trimmedText.Insert(0, "Demo");
+                                                                    xlWorkSheet.Cells[rowCnt, colCnt] = demoText;
                                                                     demo = 0;
                                                                 }
 
@@ -730,29 +730,29 @@ using Excel = Microsoft.Office.Interop.Excel;
                                             KillProcess(pid, "Excel");
                                             try
                                             {
-                                                Process[] pro1 = Process.GetProcessesByName("Excel");
+                                                Process[] before = Process.GetProcessesByName("Excel");
                                                 xlApp = new Microsoft.Office.Interop.Excel.ApplicationClass();
-                                                Process[] pro2 = Process.GetProcessesByName("Excel");
+                                                Process[] after = Process.GetProcessesByName("Excel");
                                                 int n = 0;
-                                                if (pro2.Length > 1)
+                                                if (after.Length > 1)
                                                 {
-                                                    for (n = 0; n < pro2.Length; n++)
+                                                    for (n = 0; n < after.Length; n++)
                                                     {
                                                         int o;
-                                                        for (o = 0; o < pro1.Length; o++)
+                                                        for (o = 0; o < before.Length; o++)
                                                         {
-                                                            if (pro1[o].Id == pro2[n].Id)
+                                                            if (before[o].Id == after[n].Id)
                                                             {
                                                                 break;
                                                             }
                                                         }
 
-                                                        if (o == pro1.Length)
+                                                        if (o == before.Length)
                                                             break;
                                                     }
                                                 }
-                                                Process Y = pro2[n];
-                                                pid = Y.Id;
+                                                Process process = after[n];
+                                                pid = process.Id;
                                                 xlApp.Visible = false;
                                                 xlApp.EnableEvents = false;
                                                 xlApp.DisplayAlerts = false;
@@ -776,29 +776,29 @@ using Excel = Microsoft.Office.Interop.Excel;
                                                     KillProcess(pid, "Excel");
                                                     try
                                                     {
-                                                        Process[] pro1 = Process.GetProcessesByName("Excel");
+                                                        Process[] before = Process.GetProcessesByName("Excel");
                                                         xlApp = new Microsoft.Office.Interop.Excel.ApplicationClass();
-                                                        Process[] pro2 = Process.GetProcessesByName("Excel");
+                                                        Process[] after = Process.GetProcessesByName("Excel");
                                                         int n = 0;
-                                                        if (pro2.Length > 1)
+                                                        if (after.Length > 1)
                                                         {
-                                                            for (n = 0; n < pro2.Length; n++)
+                                                            for (n = 0; n < after.Length; n++)
                                                             {
                                                                 int o;
-                                                                for (o = 0; o < pro1.Length; o++)
+                                                                for (o = 0; o < before.Length; o++)
                                                                 {
-                                                                    if (pro1[o].Id == pro2[n].Id)
+                                                                    if (before[o].Id == after[n].Id)
                                                                     {
                                                                         break;
                                                                     }
                                                                 }
 
-                                                                if (o == pro1.Length)
+                                                                if (o == before.Length)
                                                                     break;
                                                             }
                                                         }
-                                                        Process Y = pro2[n];
-                                                        pid = Y.Id;
+                                                        Process process = after[n];
+                                                        pid = process.Id;
                                                         xlApp.Visible = false;
                                                         xlApp.EnableEvents = false;
                                                         xlApp.DisplayAlerts = false;
