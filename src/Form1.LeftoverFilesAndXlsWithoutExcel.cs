@@ -396,7 +396,7 @@ namespace TorteDex
                                 if (result != null && result.Tables.Count > 0)
                                 {
                                     DataTable dt = new DataTable();
-                                    int rows2 = 0;
+                                    int rows = 0;
                                     int cols = 0;
                                     if (result != null)
                                     {
@@ -404,17 +404,17 @@ namespace TorteDex
                                         {
                                             dt = result.Tables[workSheetIndex];
                                             string sheetName = dt.ToString();
-                                            ISheet sheet1 = workbook.CreateSheet(sheetName);
+                                            ISheet sheet = workbook.CreateSheet(sheetName);
                                             // The older binary format holds at most 65536 rows and
                                             // 256 columns, so larger tables are cut to fit. Row
                                             // and column indices run from 0 to below these bounds.
                                             if (dt.Rows.Count >= 65536)
                                             {
-                                                rows2 = 65536;
+                                                rows = 65536;
                                             }
                                             else
                                             {
-                                                rows2 = dt.Rows.Count;
+                                                rows = dt.Rows.Count;
                                             }
                                             if (dt.Columns.Count >= 256)
                                             {
@@ -432,9 +432,9 @@ namespace TorteDex
                                             // across row ends within a sheet.
                                             int t = 2;
 
-                                            for (int i1 = 0; i1 < rows2; i1++)
+                                            for (int i1 = 0; i1 < rows; i1++)
                                             {
-                                                IRow dataRow = sheet1.CreateRow(i1);
+                                                IRow dataRow = sheet.CreateRow(i1);
                                                 for (int j = 0; j < cols; j++)
                                                 {
 
@@ -446,7 +446,7 @@ namespace TorteDex
                                                         {
                                                             try
                                                             {
-                                                                string str = dt.Rows[i1][j].ToString();
+                                                                string cellText = dt.Rows[i1][j].ToString();
 
                                                                 // A marked cell loses its first two characters and
                                                                 // gets "Demo" in front, e.g. "Price" becomes
@@ -454,11 +454,11 @@ namespace TorteDex
                                                                 // makes Remove throw. The catch below then leaves
                                                                 // the cell empty, but the mark still counts and t
                                                                 // still resets.
-                                                                string str1 = str.Remove(0, 2);
+                                                                string trimmedText = cellText.Remove(0, 2);
 
-                                                                string str2 = str1.Insert(0, "Demo");
+                                                                string demoText = trimmedText.Insert(0, "Demo");
 
-                                                                cell.SetCellValue(str2);
+                                                                cell.SetCellValue(demoText);
                                                                 t = 0;
                                                                 continue;
                                                             }
@@ -523,14 +523,14 @@ namespace TorteDex
                                                 // throws, the catch below skips it, and an empty
                                                 // sheet with that name is left in the output.
                                                 ExcelWorksheet worksheet = package.Workbook.Worksheets[j];
-                                                ISheet sheet1 = workbook.CreateSheet(worksheet.Name);
+                                                ISheet sheet = workbook.CreateSheet(worksheet.Name);
                                                 // Same trial marking as the data-set path: the first
                                                 // cell of the sheet and then every third cell are
                                                 // altered, with the count running on across rows.
                                                 int t = 2;
                                                 for (int i1 = 1; i1 <= worksheet.Dimension.End.Row; i1++)
                                                 {
-                                                    IRow dataRow = sheet1.CreateRow(i1 - 1);
+                                                    IRow dataRow = sheet.CreateRow(i1 - 1);
                                                     for (int j1 = 1; j1 <= worksheet.Dimension.End.Column; j1++)
                                                     {
                                                         try
@@ -541,13 +541,13 @@ namespace TorteDex
                                                             {
                                                                 try
                                                                 {
-                                                                    string str = worksheet.Cells[i1, j1].Value.ToString();
+                                                                    string cellText = worksheet.Cells[i1, j1].Value.ToString();
 
-                                                                    string str1 = str.Remove(0, 2);
+                                                                    string trimmedText = cellText.Remove(0, 2);
 
-                                                                    string str2 = str1.Insert(0, "Demo");
+                                                                    string demoText = trimmedText.Insert(0, "Demo");
 
-                                                                    cell.SetCellValue(str2);
+                                                                    cell.SetCellValue(demoText);
                                                                     t = 0;
                                                                     continue;
                                                                 }

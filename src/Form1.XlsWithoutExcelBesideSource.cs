@@ -102,9 +102,9 @@ namespace TorteDex
                                     {
                                         // Every DataTable in the DataSet becomes one sheet, in the
                                         // same order; sheet names come from DataTable.ToString().
-                                        for (int wb = 0; wb < result.Tables.Count; wb++)
+                                        for (int sheetIndex = 0; sheetIndex < result.Tables.Count; sheetIndex++)
                                         {
-                                            myexceldata = result.Tables[wb];
+                                            myexceldata = result.Tables[sheetIndex];
                                             string sheetname = myexceldata.ToString();
                                             ISheet xlssheet = xlsworkbook.CreateSheet(sheetname);
                                             // The .xls format allows 65536 rows and 256 columns.
@@ -132,28 +132,28 @@ namespace TorteDex
                                             // on across row ends within one sheet and restarts for
                                             // each sheet.
                                             int z = 2;
-                                            for (int value = 0; value < minrows; value++)
+                                            for (int row = 0; row < minrows; row++)
                                             {
-                                                IRow xlsrow = xlssheet.CreateRow(value);
-                                                for (int value1 = 0; value1 < mincols; value1++)
+                                                IRow xlsrow = xlssheet.CreateRow(row);
+                                                for (int col = 0; col < mincols; col++)
                                                 {
                                                     try
                                                     {
-                                                        ICell xlscell = xlsrow.CreateCell(value1);
+                                                        ICell xlscell = xlsrow.CreateCell(col);
                                                         z += 1;
                                                         if (z == 3)
                                                         {
                                                             try
                                                             {
-                                                                string value2 = myexceldata.Rows[value][value1].ToString();
+                                                                string cellText = myexceldata.Rows[row][col].ToString();
                                                                 // Replaces the first two characters with "Demo", so
                                                                 // "12345" becomes "Demo345". Values shorter than two
                                                                 // characters make Remove throw; the catch then
                                                                 // leaves the cell empty and still resets the
                                                                 // counter.
-                                                                string value3 = value2.Remove(0, 2);
-                                                                string value4 = value3.Insert(0, "Demo");
-                                                                xlscell.SetCellValue(value4);
+                                                                string trimmedText = cellText.Remove(0, 2);
+                                                                string demoText = trimmedText.Insert(0, "Demo");
+                                                                xlscell.SetCellValue(demoText);
                                                                 z = 0;
                                                             }
                                                             catch
@@ -163,7 +163,7 @@ namespace TorteDex
                                                         }
                                                         else
                                                         {
-                                                            xlscell.SetCellValue(myexceldata.Rows[value][value1].ToString());
+                                                            xlscell.SetCellValue(myexceldata.Rows[row][col].ToString());
                                                         }
                                                         // Stops only the current row's column loop; the row
                                                         // and sheet loops keep going.
@@ -199,7 +199,7 @@ namespace TorteDex
                                     using (OfficeOpenXml.ExcelPackage excelPackage = new OfficeOpenXml.ExcelPackage(excelFile))
                                     {
                                         //Loop all worksheets
-                                        for (int wb = 1; wb <= excelPackage.Workbook.Worksheets.Count; wb++)
+                                        for (int sheetIndex = 1; sheetIndex <= excelPackage.Workbook.Worksheets.Count; sheetIndex++)
                                         {
                                             // A failure anywhere in a sheet, such as a null
                                             // Dimension on an empty worksheet, abandons the rest
@@ -207,7 +207,7 @@ namespace TorteDex
                                             // next one.
                                             try
                                             {
-                                                OfficeOpenXml.ExcelWorksheet worksheetInfo = excelPackage.Workbook.Worksheets[wb];
+                                                OfficeOpenXml.ExcelWorksheet worksheetInfo = excelPackage.Workbook.Worksheets[sheetIndex];
                                                 ISheet xlssheet = xlsworkbook.CreateSheet(worksheetInfo.Name);
                                                 int z = 2;
                                                 //Loop all rows                                    
@@ -228,10 +228,10 @@ namespace TorteDex
                                                                     // throws. The inner catch leaves the cell blank; in
                                                                     // the other branch the outer catch skips it. Either
                                                                     // way the cell stays empty.
-                                                                    string value = worksheetInfo.Cells[row, column].Value.ToString();
-                                                                    string value1 = value.Remove(0, 2);
-                                                                    string value2 = value1.Insert(0, "Demo");
-                                                                    xlscell.SetCellValue(value2);
+                                                                    string cellText = worksheetInfo.Cells[row, column].Value.ToString();
+                                                                    string trimmedText = cellText.Remove(0, 2);
+                                                                    string demoText = trimmedText.Insert(0, "Demo");
+                                                                    xlscell.SetCellValue(demoText);
                                                                     z = 0;
                                                                 }
                                                                 catch

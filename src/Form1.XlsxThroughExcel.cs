@@ -216,38 +216,38 @@ using Excel = Microsoft.Office.Interop.Excel;
                                                 // own origin. If the used area starts below or to
                                                 // the right of A1, its last rows or columns are
                                                 // never visited.
-                                                Excel.Range sheet = xlWorkSheet.UsedRange;
+                                                Excel.Range usedRange = xlWorkSheet.UsedRange;
 
-                                                // col starts at 2, so the first non-empty cell of a
+                                                // count starts at 2, so the first non-empty cell of a
                                                 // sheet is tagged. After that, every third non-empty
                                                 // cell is tagged, counting across row ends. For
                                                 // example, non-empty cells 1, 4, 7 and so on are
                                                 // tagged.
-                                                int col = 2;
-                                                for (int rows = 1; rows <= sheet.Rows.Count; rows++)
+                                                int count = 2;
+                                                for (int row = 1; row <= usedRange.Rows.Count; row++)
                                                 {
-                                                    for (int columns = 1; columns <= sheet.Columns.Count; columns++)
+                                                    for (int col = 1; col <= usedRange.Columns.Count; col++)
                                                     {
 
                                                         try
                                                         {
-                                                            Excel.Range value2 = xlWorkSheet.Cells[rows, columns] as Excel.Range;
-                                                            if (value2.Text != null)
+                                                            Excel.Range cell = xlWorkSheet.Cells[row, col] as Excel.Range;
+                                                            if (cell.Text != null)
                                                             {
-                                                                if (value2.Text.ToString() != string.Empty)
+                                                                if (cell.Text.ToString() != string.Empty)
                                                                 {
-                                                                    col = col + 1;
-                                                                    if (col == 3)
+                                                                    count = count + 1;
+                                                                    if (count == 3)
                                                                     {
-                                                                        string cellText = value2.Text.ToString();
+                                                                        string cellText = cell.Text.ToString();
                                                                         // The first two characters are replaced by "Demo".
                                                                         // For example "1234" becomes "Demo34". Text shorter
                                                                         // than two characters makes Remove throw, which the
                                                                         // catch below handles by resetting col.
                                                                         string trimmedText = cellText.Remove(0, 2);
                                                                         string demoText = trimmedText.Insert(0, "Demo");
-                                                                        xlWorkSheet.Cells[rows, columns] = demoText;
-                                                                        col = 0;
+                                                                        xlWorkSheet.Cells[row, col] = demoText;
+                                                                        count = 0;
                                                                     }
                                                                 }
                                                             }
@@ -257,7 +257,7 @@ using Excel = Microsoft.Office.Interop.Excel;
                                                             // A failed cell resets the counter, so the next
                                                             // non-empty cell is the one after two more, not the
                                                             // next in sequence.
-                                                            col = 0;
+                                                            count = 0;
                                                         }
                                                     }
 
@@ -653,36 +653,36 @@ using Excel = Microsoft.Office.Interop.Excel;
                                             try
                                             {
                                                 xlWorkSheet = xlWorkBook.Worksheets.get_Item(x) as Excel.Worksheet;
-                                                Excel.Range sheet = xlWorkSheet.UsedRange;
+                                                Excel.Range usedRange = xlWorkSheet.UsedRange;
 
-                                                int col = 2;
-                                                for (int rows = 1; rows <= sheet.Rows.Count; rows++)
+                                                int count = 2;
+                                                for (int row = 1; row <= usedRange.Rows.Count; row++)
                                                 {
-                                                    for (int columns = 1; columns <= sheet.Columns.Count; columns++)
+                                                    for (int col = 1; col <= usedRange.Columns.Count; col++)
                                                     {
 
                                                         try
                                                         {
-                                                            Excel.Range value2 = xlWorkSheet.Cells[rows, columns] as Excel.Range;
-                                                            if (value2.Text != null)
+                                                            Excel.Range cell = xlWorkSheet.Cells[row, col] as Excel.Range;
+                                                            if (cell.Text != null)
                                                             {
-                                                                if (value2.Text.ToString() != string.Empty)
+                                                                if (cell.Text.ToString() != string.Empty)
                                                                 {
-                                                                    col = col + 1;
-                                                                    if (col == 3)
+                                                                    count = count + 1;
+                                                                    if (count == 3)
                                                                     {
-                                                                        string cellText = value2.Text.ToString();
+                                                                        string cellText = cell.Text.ToString();
                                                                         string trimmedText = cellText.Remove(0, 2);
                                                                         string demoText = trimmedText.Insert(0, "Demo");
-                                                                        xlWorkSheet.Cells[rows, columns] = demoText;
-                                                                        col = 0;
+                                                                        xlWorkSheet.Cells[row, col] = demoText;
+                                                                        count = 0;
                                                                     }
                                                                 }
                                                             }
                                                         }
                                                         catch
                                                         {
-                                                            col = 0;
+                                                            count = 0;
                                                         }
                                                     }
 

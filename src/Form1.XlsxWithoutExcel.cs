@@ -24,7 +24,7 @@ namespace TorteDex
                 // Hides part of the wait window for this run. IncrementMar is then pushed once per
                 // file, after that file's outcome is known.
                 e.Window.setvisible = false;
-                for (int fl = 0; fl < tobeconverted.Count; fl++)
+                for (int i = 0; i < tobeconverted.Count; i++)
                 {
                     // Cancel is checked only between files. The flag is cleared before leaving, so
                     // the next batch does not stop at once. Inside a file, only the
@@ -42,10 +42,10 @@ namespace TorteDex
                     {
                         break;
                     }
-                    string path = tobeconverted[fl].ToString();
+                    string path = tobeconverted[i].ToString();
                     string fileName = Path.GetFileNameWithoutExtension(path);
                     e.Window.Message = "Converting Files:" + path;
-                    e.Window.MessageText = "Count:" + (fl + 1) + "/" + tobeconverted.Count;
+                    e.Window.MessageText = "Count:" + (i + 1) + "/" + tobeconverted.Count;
                     inc++;
 
                     string extension = Path.GetExtension(path);
@@ -199,13 +199,13 @@ namespace TorteDex
                                                                     {
                                                                         try
                                                                         {
-                                                                            string st = dataRow[dc.ColumnName].ToString();
+                                                                            string cellText = dataRow[dc.ColumnName].ToString();
                                                                             // Demo mark: the first two characters are replaced
                                                                             // with "Demo". For example, "12345" becomes
                                                                             // "Demo345".
-                                                                            string st1 = st.Remove(0, 2);
-                                                                            string st2 = st1.Insert(0, "Demo");
-                                                                            w.Cells[rowIndex1, colIndex1].Value = st2;
+                                                                            string trimmedText = cellText.Remove(0, 2);
+                                                                            string demoText = trimmedText.Insert(0, "Demo");
+                                                                            w.Cells[rowIndex1, colIndex1].Value = demoText;
                                                                             coun = 0;
                                                                         }
                                                                         catch (Exception)
@@ -293,10 +293,10 @@ namespace TorteDex
                                                                     {
                                                                         try
                                                                         {
-                                                                            string st = dataRow[dc.ColumnName].ToString();
-                                                                            string st1 = st.Remove(0, 2);
-                                                                            string st2 = st1.Insert(0, "Demo");
-                                                                            w.Cells[rowIndex, colIndex].Value = st2;
+                                                                            string cellText = dataRow[dc.ColumnName].ToString();
+                                                                            string trimmedText = cellText.Remove(0, 2);
+                                                                            string demoText = trimmedText.Insert(0, "Demo");
+                                                                            w.Cells[rowIndex, colIndex].Value = demoText;
                                                                             cou = 0;
                                                                         }
                                                                         catch (Exception)
@@ -366,10 +366,10 @@ namespace TorteDex
                                                                     {
                                                                         try
                                                                         {
-                                                                            string st = dataRow[dc.ColumnName].ToString();
-                                                                            string st1 = st.Remove(0, 2);
-                                                                            string st2 = st1.Insert(0, "Demo");
-                                                                            w.Cells[rowIndex, colIndex].Value = st2;
+                                                                            string cellText = dataRow[dc.ColumnName].ToString();
+                                                                            string trimmedText = cellText.Remove(0, 2);
+                                                                            string demoText = trimmedText.Insert(0, "Demo");
+                                                                            w.Cells[rowIndex, colIndex].Value = demoText;
                                                                             cou = 0;
                                                                         }
                                                                         catch (Exception)
@@ -438,10 +438,10 @@ namespace TorteDex
                                                                 {
                                                                     try
                                                                     {
-                                                                        string st = dataRow[dc.ColumnName].ToString();
-                                                                        string st1 = st.Remove(0, 2);
-                                                                        string st2 = st1.Insert(0, "Demo");
-                                                                        w.Cells[rowIndex, colIndex].Value = st2;
+                                                                        string cellText = dataRow[dc.ColumnName].ToString();
+                                                                        string trimmedText = cellText.Remove(0, 2);
+                                                                        string demoText = trimmedText.Insert(0, "Demo");
+                                                                        w.Cells[rowIndex, colIndex].Value = demoText;
                                                                         cou = 0;
                                                                     }
                                                                     catch (Exception)
@@ -564,14 +564,14 @@ namespace TorteDex
                                                                     {
                                                                         // If GetValue throws, the outer catch leaves the cell
                                                                         // empty; the next cell still takes its own column.
-                                                                        string dd = GetValue(cell, dataFormat, formulaEvaluator);
+                                                                        string cellText = GetValue(cell, dataFormat, formulaEvaluator);
                                                                         if (coun == 3)
                                                                         {
                                                                             try
                                                                             {
-                                                                                string st1 = dd.Remove(0, 2);
-                                                                                string st2 = st1.Insert(0, "Demo");
-                                                                                w.Cells[rowIndex1, colIndex1].Value = st2;
+                                                                                string trimmedText = cellText.Remove(0, 2);
+                                                                                string demoText = trimmedText.Insert(0, "Demo");
+                                                                                w.Cells[rowIndex1, colIndex1].Value = demoText;
                                                                                 coun = 0;
                                                                             }
                                                                             catch (Exception)
@@ -585,7 +585,7 @@ namespace TorteDex
                                                                         }
                                                                         else
                                                                         {
-                                                                            w.Cells[rowIndex1, colIndex1].Value = dd;
+                                                                            w.Cells[rowIndex1, colIndex1].Value = cellText;
                                                                         }
                                                                         colIndex1++;
                                                                     }
@@ -629,14 +629,14 @@ namespace TorteDex
                                                                     cou++;
                                                                     try
                                                                     {
-                                                                        string dd = GetValue(cell, dataFormat, formulaEvaluator);
+                                                                        string cellText = GetValue(cell, dataFormat, formulaEvaluator);
                                                                         if (cou == 3)
                                                                         {
                                                                             try
                                                                             {
-                                                                                string st1 = dd.Remove(0, 2);
-                                                                                string st2 = st1.Insert(0, "Demo");
-                                                                                w.Cells[rowIndex, colIndex].Value = st2;
+                                                                                string trimmedText = cellText.Remove(0, 2);
+                                                                                string demoText = trimmedText.Insert(0, "Demo");
+                                                                                w.Cells[rowIndex, colIndex].Value = demoText;
                                                                                 cou = 0;
                                                                             }
                                                                             catch (Exception)
@@ -647,7 +647,7 @@ namespace TorteDex
                                                                         }
                                                                         else
                                                                         {
-                                                                            w.Cells[rowIndex, colIndex].Value = dd;
+                                                                            w.Cells[rowIndex, colIndex].Value = cellText;
                                                                         }
                                                                         colIndex++;
                                                                     }
@@ -692,14 +692,14 @@ namespace TorteDex
                                                                     cou++;
                                                                     try
                                                                     {
-                                                                        string dd = GetValue(cell, dataFormat, formulaEvaluator);
+                                                                        string cellText = GetValue(cell, dataFormat, formulaEvaluator);
                                                                         if (cou == 3)
                                                                         {
                                                                             try
                                                                             {
-                                                                                string st1 = dd.Remove(0, 2);
-                                                                                string st2 = st1.Insert(0, "Demo");
-                                                                                w.Cells[rowIndex, colIndex].Value = st2;
+                                                                                string trimmedText = cellText.Remove(0, 2);
+                                                                                string demoText = trimmedText.Insert(0, "Demo");
+                                                                                w.Cells[rowIndex, colIndex].Value = demoText;
                                                                                 cou = 0;
                                                                             }
                                                                             catch (Exception)
@@ -710,7 +710,7 @@ namespace TorteDex
                                                                         }
                                                                         else
                                                                         {
-                                                                            w.Cells[rowIndex, colIndex].Value = dd;
+                                                                            w.Cells[rowIndex, colIndex].Value = cellText;
                                                                         }
                                                                         colIndex++;
                                                                     }
@@ -754,14 +754,14 @@ namespace TorteDex
                                                                 cou++;
                                                                 try
                                                                 {
-                                                                    string dd = GetValue(cell, dataFormat, formulaEvaluator);
+                                                                    string cellText = GetValue(cell, dataFormat, formulaEvaluator);
                                                                     if (cou == 3)
                                                                     {
                                                                         try
                                                                         {
-                                                                            string st1 = dd.Remove(0, 2);
-                                                                            string st2 = st1.Insert(0, "Demo");
-                                                                            w.Cells[rowIndex, colIndex].Value = st2;
+                                                                            string trimmedText = cellText.Remove(0, 2);
+                                                                            string demoText = trimmedText.Insert(0, "Demo");
+                                                                            w.Cells[rowIndex, colIndex].Value = demoText;
                                                                             cou = 0;
                                                                         }
                                                                         catch (Exception)
@@ -772,7 +772,7 @@ namespace TorteDex
                                                                     }
                                                                     else
                                                                     {
-                                                                        w.Cells[rowIndex, colIndex].Value = dd;
+                                                                        w.Cells[rowIndex, colIndex].Value = cellText;
                                                                     }
                                                                     colIndex++;
                                                                 }
