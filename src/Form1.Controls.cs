@@ -54,10 +54,10 @@ namespace TorteDex
         private string dirpath;
         private string dirpathwo;
         private string folderpath;
-        private string sourcePath;
+        private string notconvertedpath;
         private string extension;
         private string browsepath;
-        private string browsesourcepath;
+        private string browsenotconvertedpath;
         private string selecteduserpath = string.Empty;
         private DataSet result;
         private bool maxmemory;
@@ -269,7 +269,7 @@ namespace TorteDex
 
         private void textBox3_TextChanged(object sender, EventArgs e)
         {
-            browsesourcepath = textBox3.Text;
+            browsenotconvertedpath = textBox3.Text;
         }
 
         /// <summary>

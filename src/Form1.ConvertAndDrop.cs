@@ -280,36 +280,36 @@ MessageBoxButtons.OK, MessageBoxIcon.Information);
 
                                             // savespecifiednotcon and saveatdesnotcon are tested
                                             // independently, not with else-if. If both were set,
-                                            // sourcePath would end up in the destination folder,
+                                            // notconvertedpath would end up in the destination folder,
                                             // because that block runs second.
                                             if (savespecifiednotcon)
                                             {
-                                                sourcePath = Path.Combine(browsesourcepath, "ELTETIX Excel Converter Not Converted Files");
-                                                if (Directory.Exists(sourcePath))
+                                                notconvertedpath = Path.Combine(browsenotconvertedpath, "ELTETIX Excel Converter Not Converted Files");
+                                                if (Directory.Exists(notconvertedpath))
                                                 {
                                                     int no = 1;
-                                                    while (Directory.Exists(sourcePath))
+                                                    while (Directory.Exists(notconvertedpath))
                                                     {
-                                                        sourcePath = Path.Combine(browsesourcepath, "ELTETIX Excel Converter Not Converted Files(" + no + ")");
+                                                        notconvertedpath = Path.Combine(browsenotconvertedpath, "ELTETIX Excel Converter Not Converted Files(" + no + ")");
                                                         no++;
                                                     }
                                                 }
-                                                Directory.CreateDirectory(sourcePath);
+                                                Directory.CreateDirectory(notconvertedpath);
                                             }
                                             if (saveatdesnotcon)
                                             {
                                                 string path = textBox2.Text;
-                                                sourcePath = Path.Combine(path, "ELTETIX Excel Converter Not Converted Files");
-                                                if (Directory.Exists(sourcePath))
+                                                notconvertedpath = Path.Combine(path, "ELTETIX Excel Converter Not Converted Files");
+                                                if (Directory.Exists(notconvertedpath))
                                                 {
                                                     int no = 1;
-                                                    while (Directory.Exists(sourcePath))
+                                                    while (Directory.Exists(notconvertedpath))
                                                     {
-                                                        sourcePath = Path.Combine(path, "ELTETIX Excel Converter Not Converted Files(" + no + ")");
+                                                        notconvertedpath = Path.Combine(path, "ELTETIX Excel Converter Not Converted Files(" + no + ")");
                                                         no++;
                                                     }
                                                 }
-                                                Directory.CreateDirectory(sourcePath);
+                                                Directory.CreateDirectory(notconvertedpath);
                                             }
 
                                             // The main output folder is named differently from the
@@ -490,32 +490,32 @@ MessageBoxButtons.OK, MessageBoxIcon.Information);
                                 }
                                 if (savespecifiednotcon)
                                 {
-                                    sourcePath = Path.Combine(browsesourcepath, "ELTETIX Excel Converter Not Converted Files");
-                                    if (Directory.Exists(sourcePath))
+                                    notconvertedpath = Path.Combine(browsenotconvertedpath, "ELTETIX Excel Converter Not Converted Files");
+                                    if (Directory.Exists(notconvertedpath))
                                     {
                                         int no = 1;
-                                        while (Directory.Exists(sourcePath))
+                                        while (Directory.Exists(notconvertedpath))
                                         {
-                                            sourcePath = Path.Combine(browsesourcepath, "ELTETIX Excel Converter Not Converted Files(" + no + ")");
+                                            notconvertedpath = Path.Combine(browsenotconvertedpath, "ELTETIX Excel Converter Not Converted Files(" + no + ")");
                                             no++;
                                         }
                                     }
-                                    Directory.CreateDirectory(sourcePath);
+                                    Directory.CreateDirectory(notconvertedpath);
                                 }
                                 if (saveatdesnotcon)
                                 {
                                     string path = textBox2.Text;
-                                    sourcePath = Path.Combine(path, "ELTETIX Excel Converter Not Converted Files");
-                                    if (Directory.Exists(sourcePath))
+                                    notconvertedpath = Path.Combine(path, "ELTETIX Excel Converter Not Converted Files");
+                                    if (Directory.Exists(notconvertedpath))
                                     {
                                         int no = 1;
-                                        while (Directory.Exists(sourcePath))
+                                        while (Directory.Exists(notconvertedpath))
                                         {
-                                            sourcePath = Path.Combine(path, "ELTETIX Excel Converter Not Converted Files(" + no + ")");
+                                            notconvertedpath = Path.Combine(path, "ELTETIX Excel Converter Not Converted Files(" + no + ")");
                                             no++;
                                         }
                                     }
-                                    Directory.CreateDirectory(sourcePath);
+                                    Directory.CreateDirectory(notconvertedpath);
                                 }
                             }
                             catch (IOException)
@@ -698,33 +698,33 @@ MessageBoxButtons.OK, MessageBoxIcon.Information);
 
                                         if (savespecifiednotcon)
                                         {
-                                            sourcePath = Path.Combine(browsesourcepath, "ELTETIX Excel Converter Not Converted Files");
-                                            if (Directory.Exists(sourcePath))
+                                            notconvertedpath = Path.Combine(browsenotconvertedpath, "ELTETIX Excel Converter Not Converted Files");
+                                            if (Directory.Exists(notconvertedpath))
                                             {
                                                 int no = 1;
-                                                while (Directory.Exists(sourcePath))
+                                                while (Directory.Exists(notconvertedpath))
                                                 {
-                                                    sourcePath = Path.Combine(browsesourcepath, "ELTETIX Excel Converter Not Converted Files(" + no + ")");
+                                                    notconvertedpath = Path.Combine(browsenotconvertedpath, "ELTETIX Excel Converter Not Converted Files(" + no + ")");
                                                     no++;
                                                 }
                                             }
-                                            Directory.CreateDirectory(sourcePath);
+                                            Directory.CreateDirectory(notconvertedpath);
                                         }
 
                                         if (saveatdesnotcon)
                                         {
                                             string path = textBox2.Text;
-                                            sourcePath = Path.Combine(path, "ELTETIX Excel Converter Not Converted Files");
-                                            if (Directory.Exists(sourcePath))
+                                            notconvertedpath = Path.Combine(path, "ELTETIX Excel Converter Not Converted Files");
+                                            if (Directory.Exists(notconvertedpath))
                                             {
                                                 int no = 1;
-                                                while (Directory.Exists(sourcePath))
+                                                while (Directory.Exists(notconvertedpath))
                                                 {
-                                                    sourcePath = Path.Combine(path, "ELTETIX Excel Converter Not Converted Files(" + no + ")");
+                                                    notconvertedpath = Path.Combine(path, "ELTETIX Excel Converter Not Converted Files(" + no + ")");
                                                     no++;
                                                 }
                                             }
-                                            Directory.CreateDirectory(sourcePath);
+                                            Directory.CreateDirectory(notconvertedpath);
                                         }
 
                                         if (xls)
@@ -858,33 +858,33 @@ MessageBoxButtons.OK, MessageBoxIcon.Information);
                             }
                             if (savespecifiednotcon)
                             {
-                                sourcePath = Path.Combine(browsesourcepath, "ELTETIX Excel Converter Not Converted Files");
-                                if (Directory.Exists(sourcePath))
+                                notconvertedpath = Path.Combine(browsenotconvertedpath, "ELTETIX Excel Converter Not Converted Files");
+                                if (Directory.Exists(notconvertedpath))
                                 {
                                     int no = 1;
-                                    while (Directory.Exists(sourcePath))
+                                    while (Directory.Exists(notconvertedpath))
                                     {
-                                        sourcePath = Path.Combine(browsesourcepath, "ELTETIX Excel Converter Not Converted Files(" + no + ")");
+                                        notconvertedpath = Path.Combine(browsenotconvertedpath, "ELTETIX Excel Converter Not Converted Files(" + no + ")");
                                         no++;
                                     }
                                 }
-                                Directory.CreateDirectory(sourcePath);
+                                Directory.CreateDirectory(notconvertedpath);
                             }
 
                             if (saveatdesnotcon)
                             {
                                 string path = textBox2.Text;
-                                sourcePath = Path.Combine(path, "ELTETIX Excel Converter Not Converted Files");
-                                if (Directory.Exists(sourcePath))
+                                notconvertedpath = Path.Combine(path, "ELTETIX Excel Converter Not Converted Files");
+                                if (Directory.Exists(notconvertedpath))
                                 {
                                     int no = 1;
-                                    while (Directory.Exists(sourcePath))
+                                    while (Directory.Exists(notconvertedpath))
                                     {
-                                        sourcePath = Path.Combine(path, "ELTETIX Excel Converter Not Converted Files(" + no + ")");
+                                        notconvertedpath = Path.Combine(path, "ELTETIX Excel Converter Not Converted Files(" + no + ")");
                                         no++;
                                     }
                                 }
-                                Directory.CreateDirectory(sourcePath);
+                                Directory.CreateDirectory(notconvertedpath);
                             }
                         }
                         catch (IOException)

@@ -32,24 +32,24 @@ namespace TorteDex
                 if (savespecifiednotcon)
                 {
                     // If the target folder is missing, it is created and this file is copied there.
-                    if (Directory.Exists(sourcePath) || Directory.CreateDirectory(sourcePath).Exists)
+                    if (Directory.Exists(notconvertedpath) || Directory.CreateDirectory(notconvertedpath).Exists)
                     {
                         string destFile = Path.GetFileName(fileName);
-                        string addLocation = Path.Combine(sourcePath, destFile);
+                        string addLocation = Path.Combine(notconvertedpath, destFile);
                         if (File.Exists(fileName))
                         {
                             // Name clashes get "name(copy).ext" first, then "name(copy)(1).ext",
                             // "name(copy)(2).ext" and so on until a free name is found.
-                            if (File.Exists(Path.Combine(sourcePath, destFile)))
+                            if (File.Exists(Path.Combine(notconvertedpath, destFile)))
                             {
                                 string extension = Path.GetExtension(fileName);
                                 string fl = Path.GetFileNameWithoutExtension(fileName);
-                                addLocation = Path.Combine(sourcePath, fl + "(copy)" + extension);
+                                addLocation = Path.Combine(notconvertedpath, fl + "(copy)" + extension);
                                 int i = 1;
                                 while (File.Exists(addLocation))
                                 {
                                     string fl1 = Path.GetFileNameWithoutExtension(fileName);
-                                    addLocation = Path.Combine(sourcePath, fl1 + "(copy)(" + i + ")" + extension);
+                                    addLocation = Path.Combine(notconvertedpath, fl1 + "(copy)(" + i + ")" + extension);
                                     i++;
                                 }
                             }
@@ -67,28 +67,28 @@ namespace TorteDex
                     }
                     else
                     {
-                        System.IO.Directory.CreateDirectory(sourcePath);
+                        System.IO.Directory.CreateDirectory(notconvertedpath);
                     }
                 }
                 if (saveatdesnotcon)
                 {
-                    if (Directory.Exists(sourcePath) || Directory.CreateDirectory(sourcePath).Exists)
+                    if (Directory.Exists(notconvertedpath) || Directory.CreateDirectory(notconvertedpath).Exists)
                     {
                         string destFile = Path.GetFileName(fileName);
-                        string addLocation = Path.Combine(sourcePath, destFile);
+                        string addLocation = Path.Combine(notconvertedpath, destFile);
                         if (File.Exists(fileName))
                         {
-                            if (File.Exists(Path.Combine(sourcePath, destFile)))
+                            if (File.Exists(Path.Combine(notconvertedpath, destFile)))
                             {
                                 string extension = Path.GetExtension(fileName);
                                 string fl = Path.GetFileNameWithoutExtension(fileName);
-                                addLocation = Path.Combine(sourcePath, fl + "(copy)" + extension);
+                                addLocation = Path.Combine(notconvertedpath, fl + "(copy)" + extension);
                                
                                 int i = 1;
                                 while (File.Exists(addLocation))
                                 {
                                     string fl1 = Path.GetFileNameWithoutExtension(fileName);
-                                    addLocation = Path.Combine(sourcePath, fl1 + "(copy)(" + i + ")" + extension);
+                                    addLocation = Path.Combine(notconvertedpath, fl1 + "(copy)(" + i + ")" + extension);
                                     i++;
                                 }
                             }
@@ -102,7 +102,7 @@ namespace TorteDex
                     }
                     else
                     {
-                        System.IO.Directory.CreateDirectory(sourcePath);
+                        System.IO.Directory.CreateDirectory(notconvertedpath);
                     }
                 }
                 // This copies beside the source. Even with no clash, the copy is always named with

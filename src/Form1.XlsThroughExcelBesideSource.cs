@@ -124,7 +124,7 @@ using Excel = Microsoft.Office.Interop.Excel;
                             break;
                         }
                         Filename = tobeconverted[i].ToString();
-                        path1 = Path.GetDirectoryName(Filename);
+                        sourcefolder = Path.GetDirectoryName(Filename);
                         string goodname = Path.GetFileNameWithoutExtension(Filename);
                         e.Window.Message = "Converting Files:" + Filename;
                         e.Window.MessageText = "Count:" + (i + 1) + "/" + tobeconverted.Count;
@@ -165,7 +165,7 @@ using Excel = Microsoft.Office.Interop.Excel;
                                 }
                                 if (xlWorkBook != null)
                                 {
-                                    if (Directory.Exists(path1))
+                                    if (Directory.Exists(sourcefolder))
                                     {
                                         // With checkBox4 on, every sheet is scanned first. If any
                                         // sheet uses more than 65536 rows, the workbook is saved
@@ -420,7 +420,7 @@ using Excel = Microsoft.Office.Interop.Excel;
                                             // workbook is neither processed nor closed in this
                                             // iteration. If the creation fails, the whole run
                                             // stops.
-                                            Directory.CreateDirectory(path1);
+                                            Directory.CreateDirectory(sourcefolder);
                                         }
                                         catch (System.IO.DirectoryNotFoundException)
                                         {
@@ -714,7 +714,7 @@ using Excel = Microsoft.Office.Interop.Excel;
                                 break;
                             }
                             Filename = tobeconverted[i].ToString();
-                            path1 = Path.GetDirectoryName(Filename);
+                            sourcefolder = Path.GetDirectoryName(Filename);
                             e.Window.Message = "Converting Files:" + Filename;
                             e.Window.MessageText = "Count:" + (i + 1) + "/" + tobeconverted.Count;
                             inc = inc + 1;
@@ -745,7 +745,7 @@ using Excel = Microsoft.Office.Interop.Excel;
                                     }
                                     if (xlWorkBook != null)
                                     {
-                                        if (Directory.Exists(path1))
+                                        if (Directory.Exists(sourcefolder))
                                         {
                                             if (checkBox4.Checked)
                                             {
@@ -969,7 +969,7 @@ using Excel = Microsoft.Office.Interop.Excel;
                                             {
                                                 // Only the folder is created here. This workbook is
                                                 // not converted in this iteration.
-                                                Directory.CreateDirectory(path1);
+                                                Directory.CreateDirectory(sourcefolder);
                                             }
                                             catch (System.IO.DirectoryNotFoundException)
                                             {

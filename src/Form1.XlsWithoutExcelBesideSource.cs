@@ -11,7 +11,7 @@ namespace TorteDex
     {
         /// <summary>
         /// Runs on the wait window's worker thread: converts each queued .xlsx path to .xls beside
-        /// the source and reports progress. Form fields (inc, path1, result, overrite, rename,
+        /// the source and reports progress. Form fields (inc, sourcefolder, result, overrite, rename,
         /// replace, stopask) carry state between files, so the finally block resets the prompt
         /// flags for the next batch.
         /// </summary>
@@ -41,9 +41,9 @@ namespace TorteDex
                     }
                     string filepath = tobeconverted[indexi].ToString();
                     string mytmpfilename = Path.GetFileNameWithoutExtension(filepath);
-                    // path1 is a form field shared with the save step below; it is set from each
+                    // sourcefolder is a form field shared with the save step below; it is set from each
                     // file in turn, so outputs land next to their source.
-                    path1 = Path.GetDirectoryName(filepath);
+                    sourcefolder = Path.GetDirectoryName(filepath);
                     e.Window.Message = "Converting Files:" + filepath;
                     e.Window.MessageText = "Count:" + (indexi + 1) + "/" + tobeconverted.Count;
                     inc++;
@@ -267,17 +267,17 @@ namespace TorteDex
                                         }
                                     }
                                 }
-                                if (Directory.Exists(path1))
+                                if (Directory.Exists(sourcefolder))
                                 {
                                     // backfilepath is the plain name. backfilepath1 is the first
                                     // free suffixed name: "_1" first, then "_1", "_2", and so on
                                     // until a name is unused.
-                                    string backfilepath = Path.Combine(path1, mytmpfilename + ".xls");
-                                    string backfilepath1 = Path.Combine(path1, mytmpfilename + "_1.xls");
+                                    string backfilepath = Path.Combine(sourcefolder, mytmpfilename + ".xls");
+                                    string backfilepath1 = Path.Combine(sourcefolder, mytmpfilename + "_1.xls");
                                     int ind = 1;
                                     while (File.Exists(backfilepath1))
                                     {
-                                        backfilepath1 = Path.Combine(path1, mytmpfilename + "_" + ind + ".xls");
+                                        backfilepath1 = Path.Combine(sourcefolder, mytmpfilename + "_" + ind + ".xls");
                                         ind++;
                                     }
                                     // The prompt is shown only while stopask is true. Ask_Message
@@ -349,7 +349,7 @@ namespace TorteDex
                                     // This file is neither written nor retried.
                                     try
                                     {
-                                        Directory.CreateDirectory(path1);
+                                        Directory.CreateDirectory(sourcefolder);
                                     }
                                     catch (DirectoryNotFoundException)
                                     {

@@ -134,7 +134,7 @@ using Excel = Microsoft.Office.Interop.Excel;
                             break;
                         }
                         Filename = tobeconverted[i].ToString();
-                        path1 = Path.GetDirectoryName(Filename);
+                        sourcefolder = Path.GetDirectoryName(Filename);
                         string filename1 = Path.GetFileNameWithoutExtension(Filename);
                         e.Window.Message = "Converting Files:" + Filename; e.Window.MessageText = "Count:" + (i + 1) + "/" + tobeconverted.Count;
 
@@ -182,7 +182,7 @@ using Excel = Microsoft.Office.Interop.Excel;
                                     // created and this file is not saved. A
                                     // DirectoryNotFoundException while creating it ends the whole
                                     // batch.
-                                    if (Directory.Exists(path1))
+                                    if (Directory.Exists(sourcefolder))
                                     {
                                         for (int d = 1; d <= xlWorkBook.Worksheets.Count; d++)
                                         {
@@ -284,7 +284,7 @@ using Excel = Microsoft.Office.Interop.Excel;
                                     {
                                         try
                                         {
-                                            System.IO.Directory.CreateDirectory(path1);
+                                            System.IO.Directory.CreateDirectory(sourcefolder);
                                         }
                                         catch (DirectoryNotFoundException)
                                         {
@@ -583,7 +583,7 @@ using Excel = Microsoft.Office.Interop.Excel;
                             break;
                         }
                         Filename = tobeconverted[i].ToString();
-                        path1 = Path.GetDirectoryName(Filename);
+                        sourcefolder = Path.GetDirectoryName(Filename);
                         string filename1 = Path.GetFileNameWithoutExtension(Filename);
                         e.Window.Message = "Converting Files:" + Filename; e.Window.MessageText = "Count:" + (i + 1) + "/" + tobeconverted.Count;
 
@@ -614,7 +614,7 @@ using Excel = Microsoft.Office.Interop.Excel;
                                 }
                                 if (xlWorkBook != null)
                                 {
-                                    if (Directory.Exists(path1))
+                                    if (Directory.Exists(sourcefolder))
                                     {
                                         for (int d = 1; d <= xlWorkBook.Worksheets.Count; d++)
                                         {
@@ -692,7 +692,7 @@ using Excel = Microsoft.Office.Interop.Excel;
                                     {
                                         try
                                         {
-                                            System.IO.Directory.CreateDirectory(path1);
+                                            System.IO.Directory.CreateDirectory(sourcefolder);
                                         }
                                         catch (DirectoryNotFoundException)
                                         {
@@ -895,7 +895,7 @@ using Excel = Microsoft.Office.Interop.Excel;
         public bool stopprocees = false;
         
         public String Filename;
-        String path1;
+        String sourcefolder;
 
        
         bool Rows_Extra;

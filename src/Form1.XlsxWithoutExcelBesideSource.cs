@@ -33,7 +33,7 @@ namespace TorteDex
 					}
 					string filepath = tobeconverted[i].ToString();
 					string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(filepath);
-					this.path1 = Path.GetDirectoryName(filepath);
+					this.sourcefolder = Path.GetDirectoryName(filepath);
 					e.Window.Message = "Converting Files:" + filepath;
 					e.Window.MessageText = "Count:" + (i + 1) + "/" + tobeconverted.Count;
 					this.inc++;
@@ -79,14 +79,14 @@ namespace TorteDex
 								}
 								ExcelWorksheet excelWorksheet = null;
 								DataTable dataTable = null;
-								if (Directory.Exists(this.path1))
+								if (Directory.Exists(this.sourcefolder))
 								{
-									string path = Path.Combine(this.path1, fileNameWithoutExtension + ".xlsx");
-									string renamedPath = Path.Combine(this.path1, fileNameWithoutExtension + "_1.xlsx");
+									string path = Path.Combine(this.sourcefolder, fileNameWithoutExtension + ".xlsx");
+									string renamedPath = Path.Combine(this.sourcefolder, fileNameWithoutExtension + "_1.xlsx");
 									int suffix = 1;
 									while (File.Exists(renamedPath))
 									{
-										renamedPath = Path.Combine(this.path1, fileNameWithoutExtension + "_" + suffix + ".xlsx");
+										renamedPath = Path.Combine(this.sourcefolder, fileNameWithoutExtension + "_" + suffix + ".xlsx");
 										suffix++;
 									}
 									if (this.result != null)
@@ -667,7 +667,7 @@ namespace TorteDex
 								{
 									try
 									{
-										Directory.CreateDirectory(this.path1);
+										Directory.CreateDirectory(this.sourcefolder);
 									}
 									catch (DirectoryNotFoundException)
 									{

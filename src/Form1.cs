@@ -99,7 +99,7 @@ namespace TorteDex
         }
 
         /// <summary>
-        /// Same as savexsldiffersheet, but saves next to the source file (path1) and checks the
+        /// Same as savexsldiffersheet, but saves next to the source file (sourcefolder) and checks the
         /// target path instead of the chosen folder.
         /// </summary>
         private void saveselfxsldiffersheet(string savefilename)
@@ -121,10 +121,10 @@ namespace TorteDex
                 startRow = (chunkSize - 1) * (index + 1) + 1;
                 endRow = (chunkSize - 1) * (index + 2);
             }
-            string path = System.IO.Path.Combine(this.path1, savefilename + ".xls");
-            string renamedPath = System.IO.Path.Combine(this.path1, savefilename + "_1.xls");
+            string path = System.IO.Path.Combine(this.sourcefolder, savefilename + ".xls");
+            string renamedPath = System.IO.Path.Combine(this.sourcefolder, savefilename + "_1.xls");
             int suffix = 1;
-            for (; System.IO.File.Exists(renamedPath); renamedPath = System.IO.Path.Combine(this.path1, savefilename + "_" + suffix + ".xls"))
+            for (; System.IO.File.Exists(renamedPath); renamedPath = System.IO.Path.Combine(this.sourcefolder, savefilename + "_" + suffix + ".xls"))
                 ++suffix;
             // Path.Combine on a non-empty file name never gives an empty string, so this check
             // does not stop the save.
@@ -177,7 +177,7 @@ namespace TorteDex
 
         private void saveselfxsl(string savefilename)
         {
-            saveworkbook(this.path1, savefilename, ".xls", XlFileFormat.xlWorkbookNormal);
+            saveworkbook(this.sourcefolder, savefilename, ".xls", XlFileFormat.xlWorkbookNormal);
         }
 
         private void savexslx(string savefilename)
@@ -187,7 +187,7 @@ namespace TorteDex
 
         private void saveselfxslx(string savefilename)
         {
-            saveworkbook(this.path1, savefilename, ".xlsx", XlFileFormat.xlOpenXMLWorkbook);
+            saveworkbook(this.sourcefolder, savefilename, ".xlsx", XlFileFormat.xlOpenXMLWorkbook);
         }
 
         /// <summary>

@@ -42,7 +42,7 @@ namespace TorteDex.Tests
                 Books.AssertConverted(Path.Combine(output, "book.xlsx"));
                 Assert.Equal("Demome", Books.Read(Path.Combine(output, "book.xlsx"))["People"][0][0]);
 
-                d.Set("path1", output);
+                d.Set("sourcefolder", output);
                 d.Call("saveselfxsl", "book");
                 Books.AssertConverted(Path.Combine(output, "book.xls"));
 
