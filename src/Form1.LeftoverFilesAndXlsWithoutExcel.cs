@@ -12,7 +12,7 @@ namespace TorteDex
 {
     public partial class Form1 : Form
     {
-        #region EmptyDataBase_method
+        #region Leftover files
         /// <summary>
         /// Handles a workbook that could not be converted. Each option flag is checked on its own,
         /// so more than one action can run. Copies are made before recycling or deleting, so a file

@@ -10,7 +10,7 @@ namespace TorteDex
 using Excel = Microsoft.Office.Interop.Excel;
     public partial class Form1 : Form
     {
-        #region delegate
+        #region ProgressWorkerMethod
 
        
         /// <summary>
@@ -915,8 +915,7 @@ using Excel = Microsoft.Office.Interop.Excel;
         
         
         bool stopask = true;
-        #region convert
-        #region xlsx
+        #region Run lists
         private List<string> notfoundfile = new List<string>();
         /// <summary>
         /// Files counted against the trial cap of five conversions per batch.
@@ -926,7 +925,6 @@ using Excel = Microsoft.Office.Interop.Excel;
         /// Queue of source paths. Its count is the progress bar maximum.
         /// </summary>
         private List<string> tobeconverted = new List<string>();
-		#endregion
 		#endregion
     }
 }

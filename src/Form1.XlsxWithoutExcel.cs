@@ -75,13 +75,13 @@ namespace TorteDex
                                     // branch further down reads the file instead.
                                     excelReader = Excel.ExcelReaderFactory.CreateBinaryReader(stream);
                                     stream.Close();
-                                    //3. DataSet - The result of each spreadsheet will be created in the result.Tables
+                                    // DataSet - The result of each spreadsheet will be created in the result.Tables
                                     result = excelReader.AsDataSet();
                                     // This is set after AsDataSet has already run, so the DataSet
                                     // was built with the reader's setting at that moment. Every
                                     // source row, the first one included, is copied as data.
                                     excelReader.IsFirstRowAsColumnNames = false;
-                                    //4. Free resources (IExcelDataReader is IDisposable)
+                                    // Free resources (IExcelDataReader is IDisposable)
                                     excelReader.Dispose();
                                     excelReader = null;
                                 }
