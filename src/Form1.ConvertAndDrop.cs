@@ -361,7 +361,7 @@ MessageBoxButtons.OK, MessageBoxIcon.Information);
                                                 pl.ShowDialog();
 
 
-                                                DialogResult message = MessageBox.Show("Conversion complete", "Message",
+                                                MessageBox.Show("Conversion complete", "Message",
                                     MessageBoxButtons.OK, MessageBoxIcon.Information);
                                             }
                                         }
@@ -550,7 +550,7 @@ MessageBoxButtons.OK, MessageBoxIcon.Information);
                             backgroundWorker3.RunWorkerAsync();
                             pl.ShowDialog();
 
-                            DialogResult message = MessageBox.Show("Conversion complete", "Message",
+                            MessageBox.Show("Conversion complete", "Message",
 MessageBoxButtons.OK, MessageBoxIcon.Information);
 
                             Conversion_Log cl = new Conversion_Log();
@@ -754,7 +754,7 @@ MessageBoxButtons.OK, MessageBoxIcon.Information);
                                         backgroundWorker3.RunWorkerAsync();
                                         pl.ShowDialog();
 
-                                        DialogResult message = MessageBox.Show("Conversion complete.", "Message",
+                                        MessageBox.Show("Conversion complete.", "Message",
 MessageBoxButtons.OK, MessageBoxIcon.Information);
                                     }
                                     catch (FileNotFoundException)
@@ -929,7 +929,7 @@ MessageBoxButtons.OK, MessageBoxIcon.Information);
                         backgroundWorker3.RunWorkerAsync();
                         pl.ShowDialog();
 
-                        DialogResult message = MessageBox.Show("Conversion complete", "Message",
+                        MessageBox.Show("Conversion complete", "Message",
 MessageBoxButtons.OK, MessageBoxIcon.Information);
                         Conversion_Log cl = new Conversion_Log();
                         if (incompleted)

@@ -40,7 +40,7 @@ namespace TorteDex
                         break;
                     }
                     string filepath = tobeconverted[indexi].ToString();
-                    string mytmpfilename = Path.GetFileNameWithoutExtension(filepath);
+                    string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(filepath);
                     // sourcefolder is a form field shared with the save step below; it is set from each
                     // file in turn, so outputs land next to their source.
                     sourcefolder = Path.GetDirectoryName(filepath);
@@ -272,12 +272,12 @@ namespace TorteDex
                                     // backfilepath is the plain name. backfilepath1 is the first
                                     // free suffixed name: "_1" first, then "_1", "_2", and so on
                                     // until a name is unused.
-                                    string backfilepath = Path.Combine(sourcefolder, mytmpfilename + ".xls");
-                                    string backfilepath1 = Path.Combine(sourcefolder, mytmpfilename + "_1.xls");
+                                    string backfilepath = Path.Combine(sourcefolder, fileNameWithoutExtension + ".xls");
+                                    string backfilepath1 = Path.Combine(sourcefolder, fileNameWithoutExtension + "_1.xls");
                                     int ind = 1;
                                     while (File.Exists(backfilepath1))
                                     {
-                                        backfilepath1 = Path.Combine(sourcefolder, mytmpfilename + "_" + ind + ".xls");
+                                        backfilepath1 = Path.Combine(sourcefolder, fileNameWithoutExtension + "_" + ind + ".xls");
                                         ind++;
                                     }
                                     // The prompt is shown only while stopask is true. Ask_Message
